@@ -1,0 +1,8 @@
+namespace ObteVo.Data
+{
+	public enum CreateTableResult
+	{
+		Created,
+		Migrated,
+	}
+}

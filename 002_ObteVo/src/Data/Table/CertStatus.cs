@@ -1,0 +1,9 @@
+namespace ObteVo.Data.Table
+{
+    public enum CertStatus
+    {
+        VALID,
+        EXPIRED,
+        REVOKED,        
+    }
+}

@@ -1,0 +1,10 @@
+namespace ObteVo.Data.Table
+{
+    public enum ValidityStatus
+    {
+        VALID,
+        READYTORENEW,
+        EXPIRED,
+        REVOKED
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+namespace ObteVo.Helpers
+{
+    public interface ICommCallback
+    {
+        void UpdateStatus(String msg, bool isError = false);
+    }
+}

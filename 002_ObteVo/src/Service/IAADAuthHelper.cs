@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using ObteVo.IrpRef.Model;
+using Xamarin.Essentials;
+
+namespace ObteVo.Service
+{
+    public interface IAADAuthHelper
+    {
+        Task<AuthResult> GetAccessToken();
+
+        void Logout();
+    }
+}

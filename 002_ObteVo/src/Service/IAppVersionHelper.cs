@@ -1,0 +1,9 @@
+using System;
+
+namespace ObteVo.Service
+{
+    public interface IAppVersionHelper
+    {
+        String GetDisplayVersion();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ObteVo.Service
+{
+    public interface IDbUpdateHelper
+    {
+        List<string> GetUpdateQueries(int version);
+    }
+}

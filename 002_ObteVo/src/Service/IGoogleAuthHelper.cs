@@ -1,0 +1,9 @@
+using Xamarin.Essentials;
+
+namespace ObteVo.Service
+{
+    public interface IGoogleAuthHelper
+    {
+        void Authenticate(IGAuthDelegate authDelegate);
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace ObteVo.Service
+{
+    public interface INetworkHelper
+    {
+        List<String> GetDnsList();
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObteVo.Service
+{
+    public interface IRatingHelper
+    {
+        void OpenAppStore();
+    }
+}
