@@ -5,7 +5,6 @@ namespace ObteVo.Droid
 	///  aapt tool from the resource data it found.  It
 	///  should not be modified by hand.
 	/// </summary>
-	[System.CodeDom.Compiler.GeneratedCodeAttribute ("Xamarin.Android.Build.Tasks", "13.2.0.93")]
 	public partial class Resource {
 
 		public partial class Style {

@@ -297,7 +297,7 @@ namespace ObteVo.Helpers
             return retTuple;
         }
 
-        public static X509Certificate2 TelXToX509(TElX509Certificate cert, string passphrase)
+        public static X509Certificate2 TelXToX509(TElX509Certificate cert, string passphrase = "")
         {
             cert.SaveToBufferPFX(out byte[] buffer, passphrase, PfxKeyEncryptionAlgorithm, PfxCertEncryptionAlgorithm);
             return new X509Certificate2(buffer, passphrase, X509KeyStorageFlags.MachineKeySet);
@@ -317,7 +317,7 @@ namespace ObteVo.Helpers
             return new X509Certificate2(pcs12Bytes, passphrase, X509KeyStorageFlags.MachineKeySet);
         }
 
-        public static TElX509Certificate Pkcs12ToTelX509(string pkcs12Content, string passphrase)
+        public static TElX509Certificate Pkcs12ToTelX509(string pkcs12Content, string passphrase = "")
         {
             pkcs12Content = pkcs12Content.ReplaceLineFeedCharacters();
 
@@ -378,7 +378,7 @@ namespace ObteVo.Helpers
             return Pkcs12ToTelX509(cert.Export(X509ContentType.Pkcs12, ""), "");
         }
 
-        public static TElX509Certificate X509ToTelX509Cert(X509Certificate2 cert)
+        public static TElX509Certificate X509ToTelX509Cert(this X509Certificate2 cert)
         {
             byte[] buffer = cert.Export(X509ContentType.Cert);
 
@@ -400,7 +400,7 @@ namespace ObteVo.Helpers
             return null;
         }
 
-        public static TElX509Certificate GetCertFromSecureStorage(string key, string passphrase)
+        public static TElX509Certificate GetCertFromSecureStorage(string key, string passphrase = "")
         {
             try
             {
@@ -416,7 +416,7 @@ namespace ObteVo.Helpers
             return null;
         }
 
-        public static X509Certificate2 GetCertFromSecureStorageToX509(string key, string passphrase)
+        public static X509Certificate2 GetCertFromSecureStorageToX509(string key, string passphrase = "")
         {
             try
             {
@@ -440,7 +440,7 @@ namespace ObteVo.Helpers
             return SecureStorage.Remove(key);
         }
 
-        public static void SaveCertToSecureStorage(X509Certificate2 cert, string key)
+        public static void SaveCertToSecureStorage(this X509Certificate2 cert, string key)
         {
             // Stored as Base64 of a PKCS#12 with an empty password.
             SaveDataToSecureStorage(Convert.ToBase64String(cert.Export(X509ContentType.Pkcs12, "")), key);

@@ -5,5 +5,7 @@ namespace ObteVo.Service
     public interface IGoogleAuthHelper
     {
         void Authenticate(IGAuthDelegate authDelegate);
+
+        void OnPageLoading(System.Uri uri);
     }
 }

@@ -11,7 +11,6 @@ using ObteVo.Helpers;
 using System.Security.Cryptography.X509Certificates;
 using ObteVo.Data.Manager;
 using ObteVo.IrpRef.Util;
-using static ObteVo.Utils.ControlConstants;
 
 namespace ObteVo.Utils
 {

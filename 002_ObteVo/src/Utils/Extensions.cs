@@ -18,7 +18,6 @@ using static ObteVo.Helpers.CertHelper;
 using SMCert = ObteVo.Data.Table.TCertificate;
 using SMConfig = ObteVo.Data.Table.TConfiguration;
 using SMNot = ObteVo.Data.Table.TNotification;
-using ObteVo.IrpRef.ABE.Crypto;
 using Lottie.Forms;
 using System.Text;
 using SBCertValidation;
@@ -31,7 +30,6 @@ using System.Reflection;
 using System.ComponentModel;
 using ObteVo.IrpRef.Util;
 using ObteVo.IrpRef.Core;
-using static ObteVo.Utils.ControlConstants;
 using System.Net.Mime;
 
 namespace ObteVo.Utils

@@ -323,6 +323,7 @@ namespace ObteVo.Views
 
         private void InstallCertificates(List<X509Certificate2> certsToInstall)
         {
+            App.INSTANCE.certInfoPage = this;
             certExport.ExportCertificateArchive(certsToInstall, accountInfo.Email);
         }
 

@@ -5,5 +5,6 @@ namespace ObteVo.Data.Table
         VALID,
         EXPIRED,
         REVOKED,        
+        NONE = -1
     }
 }
