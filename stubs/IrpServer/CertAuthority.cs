@@ -216,17 +216,11 @@ public sealed class CertAuthority
         return Convert.ToBase64String(cert.Export(X509ContentType.Pkcs12, to));
     }
 
-    /// <summary>Decrypts a passphrase sent encrypted to the KEA certificate (RSA, PKCS#1 v1.5; OAEP also accepted).</summary>
+    /// <summary>Decrypts a passphrase sent encrypted to the KEA certificate (RSA, PKCS#1 v1.5 padding, as the app's crypto library uses).</summary>
     public string KeaDecrypt(string base64)
     {
         using var rsa = Kea.GetRSAPrivateKey();
-        var data = Convert.FromBase64String(base64);
-        foreach (var padding in new[] { RSAEncryptionPadding.Pkcs1, RSAEncryptionPadding.OaepSHA1, RSAEncryptionPadding.OaepSHA256 })
-        {
-            try { return System.Text.Encoding.ASCII.GetString(rsa.Decrypt(data, padding)); }
-            catch (CryptographicException) { }
-        }
-        throw new CryptographicException("Passphrase not encrypted to the KEA certificate");
+        return System.Text.Encoding.ASCII.GetString(rsa.Decrypt(Convert.FromBase64String(base64), RSAEncryptionPadding.Pkcs1));
     }
 
     public byte[] Crl()

@@ -15,7 +15,7 @@ public sealed class IrpSession(Server server, Entry domain, TcpClient tcp)
     private const string Ok = "Success";
     private Stream stream;
     private string user, clientKey;
-    private bool tls;
+    private bool tls, certLogin;
     private X509Certificate2 peer;
 
     private ServerData Data => server.Data;
@@ -82,7 +82,7 @@ public sealed class IrpSession(Server server, Entry domain, TcpClient tcp)
         // A client certificate from this CA, valid and not revoked, authenticates its user (SCA).
         peer = X509CertificateLoader.LoadCertificate(ssl.RemoteCertificate.GetRawCertData());
         var owner = Data.User(CertAuthority.EmailOf(peer), domain);
-        if (owner != null && Ca.IsValid(peer) && peer.NotAfter > DateTime.Now) user = owner.Name;
+        if (owner != null && Ca.IsValid(peer) && peer.NotAfter > DateTime.Now) (user, certLogin) = (owner.Name, true);
         Console.WriteLine($"[irp {domain.Name}] client certificate {peer.Subject}: {(user == null ? "refused" : "user " + user)}");
     }
 
@@ -116,6 +116,12 @@ public sealed class IrpSession(Server server, Entry domain, TcpClient tcp)
                     .Where(a => string.IsNullOrEmpty(V(m, "Filter")) || a.Name.Equals(V(m, "Filter"), StringComparison.OrdinalIgnoreCase))
                     .Select(a => E("PKCS12_Name", a.Name + "|" + a.Created))),
                 "Get_PKCS12" => GetPkcs12(type, m),
+                "Get_KEA_Cert" or "Get_KeyArchive" or "Put_KeyArchive" when !ServerData.HasCap(domain, "KEYESCROW") &&
+                    !ServerData.HasCap(domain, "KEYRECOVERY") => Reply(type, "Request_Status", "Key escrow not offered"),
+                "Get_KEA_Cert" => Reply(type, "Certificate", Ok, E("Certificate", Mark(Ca.Kea.ExportCertificatePem()))),
+                "Get_KeyArchive" => GetKeyArchive(type, m),
+                "Put_KeyArchive" => PutKeyArchive(type, m),
+                "Revoke_Certificate" => Revoke(type, m),
                 _ => Reply(type, "Request_Status", "Unsupported request: " + type),
             };
         }
@@ -191,6 +197,43 @@ public sealed class IrpSession(Server server, Entry domain, TcpClient tcp)
         if (archive == null) return Reply(type, "Request_Status", "No such archive");
         var pkcs12 = archive.Locked ? archive.Pkcs12 : CertAuthority.Rewrap(archive.Pkcs12, "", clientKey ?? "");
         return Reply(type, "PKCS12", Ok, E("PKCS12_Name", archive.Name), E("Created", archive.Created), E("PKCS12", pkcs12));
+    }
+
+    /// <summary>KEYRECOVERY: every key the server holds for the user, as PKCS#12 under the passphrase
+    /// the app sent encrypted to the KEA certificate.</summary>
+    private XElement GetKeyArchive(string type, XElement m)
+    {
+        var passphrase = Ca.KeaDecrypt(V(m, "Password"));
+        var name = L(m, "PKCS12_Name").FirstOrDefault() ?? user;
+        return Reply(type, "KeyArchive", Ok, Ca.Archives(user).Where(a => !a.Locked && a.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+            .Select(a => E("KeyArchive", CertAuthority.Rewrap(a.Pkcs12, "", passphrase))));
+    }
+
+    /// <summary>KEYESCROW: a PKCS#12 under a random passphrase, the passphrase encrypted to the KEA certificate.</summary>
+    private XElement PutKeyArchive(string type, XElement m)
+    {
+        var passphrase = Ca.KeaDecrypt(V(m, "Password"));
+        Ca.AddArchive(new KeyArchive
+        {
+            User = user, Name = L(m, "PKCS12_Name").FirstOrDefault() ?? user, Created = V(m, "Created"),
+            Pkcs12 = CertAuthority.Rewrap(Unmark(V(m, "PKCS12")), passphrase, ""),
+        });
+        return Reply(type, "Request_Status", Ok);
+    }
+
+    /// <summary>Revokes a certificate of the user from a session authenticated by a client
+    /// certificate; without a Created date, the certificate the session presented.</summary>
+    private XElement Revoke(string type, XElement m)
+    {
+        if (!certLogin) return Reply(type, "Request_Status", "Revocation needs a client certificate session");
+        var cert = string.IsNullOrEmpty(V(m, "Created"))
+            ? Ca.FindBySerial(peer.SerialNumber)
+            : Ca.Find(L(m, "Certificate_Name").FirstOrDefault() ?? "", V(m, "Created"));
+        if (cert == null || !cert.Name.Equals(user, StringComparison.OrdinalIgnoreCase))
+            return Reply(type, "Request_Status", "No such certificate");
+        Ca.Revoke(cert, V(m, "Reason"));
+        Console.WriteLine($"[irp {domain.Name}] revoked {cert.Serial} of {user}");
+        return Reply(type, "Request_Status", Ok);
     }
 
     private static XElement Reply(string request, string type, string status, params object[] content) =>
