@@ -47,8 +47,9 @@ namespace SBX509
 
         internal X500DistinguishedName Build()
         {
+            // The builder writes the last added attribute first.
             var b = new X500DistinguishedNameBuilder();
-            foreach (var (oid, value) in Items)
+            foreach (var (oid, value) in Enumerable.Reverse(Items))
                 b.Add(oid, value, oid == "2.5.4.6" ? UniversalTagNumber.PrintableString
                     : oid == "1.2.840.113549.1.9.1" ? UniversalTagNumber.IA5String : UniversalTagNumber.UTF8String);
             return b.Build();
@@ -472,9 +473,8 @@ namespace SBX509Ext
 
         internal static string BytesToOid(byte[] content)
         {
-            var w = new AsnWriter(AsnEncodingRules.DER);
-            w.WriteOctetString(content, new Asn1Tag(UniversalTagNumber.ObjectIdentifier));
-            return AsnDecoder.ReadObjectIdentifier(w.Encode(), AsnEncodingRules.DER, out _);
+            var der = content.Length < 128 ? new byte[] { 6, (byte)content.Length } : new byte[] { 6, 0x81, (byte)content.Length };
+            return AsnDecoder.ReadObjectIdentifier(der.Concat(content).ToArray(), AsnEncodingRules.DER, out _);
         }
     }
 }
