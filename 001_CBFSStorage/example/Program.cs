@@ -29,7 +29,7 @@ class Program
             using (SolFSStream stream = new SolFSStream(storage, "/docs/hello.txt", FileMode.Open, FileAccess.Read))
             {
                 byte[] buffer = new byte[stream.Length];
-                stream.Read(buffer, 0, buffer.Length);
+                stream.ReadExactly(buffer, 0, buffer.Length);
                 Console.WriteLine("read back: " + Encoding.UTF8.GetString(buffer));
             }
 
@@ -46,6 +46,14 @@ class Program
 
             storage.SetFileTagAsString("/docs/hello.txt", "author", "example");
             Console.WriteLine("tag author = " + storage.GetFileTagAsString("/docs/hello.txt", "author"));
+
+            // The stand-in's query language is described at the top of stubs/cbfsstorage/cbfsstorage.c.
+            StorageSearch found = new StorageSearch();
+            if (storage.FindByQueryFirst("/", "author = 'example'", SolFSFindByQueryFlag.fqfRecurseSubdirectories, found))
+            {
+                Console.WriteLine("query author = 'example' found " + found.FullName);
+                storage.FindClose(found);
+            }
 
             storage.Close();
             Console.WriteLine("closed");
