@@ -34,6 +34,40 @@ namespace Android.App
         /// <summary>PKCS#12 archives handed to the system certificate installer.</summary>
         public static List<byte[]> InstalledCertificates { get; } = new List<byte[]>();
 
+        /// <summary>Alarms set on the alarm service, not yet fired or cancelled.</summary>
+        public static List<Alarm> Alarms { get; } = new List<Alarm>();
+
+        /// <summary>Notifications posted and not yet tapped or cancelled.</summary>
+        public static List<Notification> Notifications { get; } = new List<Notification>();
+
+        /// <summary>Fires the alarm with this id (its request code) now; false if none is set.</summary>
+        public static bool FireAlarm(int id)
+        {
+            Alarm alarm;
+            lock (Alarms)
+            {
+                alarm = Alarms.Find(a => a.Id == id);
+                if (alarm == null) return false;
+                Alarms.Remove(alarm);
+            }
+            alarm.Operation.Send();
+            return true;
+        }
+
+        /// <summary>Taps posted notification ID: sends its content intent; false if none is posted.</summary>
+        public static bool TapNotification(int id)
+        {
+            Notification n;
+            lock (Notifications)
+            {
+                n = Notifications.Find(x => x.Id == id);
+                if (n == null) return false;
+                if (n.AutoCancel) Notifications.Remove(n);
+            }
+            n.ContentIntent?.Send();
+            return true;
+        }
+
         public static void Post(System.Action action)
         {
             lock (queue)

@@ -32,6 +32,8 @@ namespace Android.Content
         public const string NotificationService = "notification";
 
         static readonly ClipboardManager clipboard = new ClipboardManager();
+        static readonly AlarmManager alarms = new AlarmManager();
+        static readonly NotificationManager notifications = new NotificationManager();
 
         public Java.IO.File FilesDir => new Java.IO.File(AndroidHost.DataDir);
 
@@ -49,6 +51,8 @@ namespace Android.Content
             {
                 case ClipboardService: return clipboard;
                 case ConnectivityService: return new global::Android.Net.ConnectivityManager();
+                case AlarmService: return alarms;
+                case NotificationService: return notifications;
                 default: return null;
             }
         }

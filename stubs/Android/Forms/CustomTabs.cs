@@ -1,5 +1,8 @@
 // Stands in for AndroidX Custom Tabs (the in-app browser the OIDC sign-in opens) and the
-// CurrentActivity plugin; the browser's page shows on the host as "open ADDRESS".
+// CurrentActivity plugin; the browser's page shows on the host as "open ADDRESS". For a loopback
+// address the browser follows the server's redirects and hands an app-scheme address to the activity.
+using System.Net.Http;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 
@@ -30,6 +33,31 @@ namespace AndroidX.Browser.CustomTabs
         {
             Intent.Data = url;
             AndroidHost.Print("open " + url);
+            var address = new System.Uri(url.ToString());
+            if (address.IsLoopback && address.Scheme.StartsWith("http")) Task.Run(() => Follow(address));
+        }
+
+        static async Task Follow(System.Uri address)
+        {
+            try
+            {
+                using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+                while (true)
+                {
+                    using var response = await client.GetAsync(address);
+                    if (response.Headers.Location == null) return;
+                    address = new System.Uri(address, response.Headers.Location);
+                    if (!address.Scheme.StartsWith("http")) break;
+                    AndroidHost.Print("open " + address);
+                    if (!address.IsLoopback) return;
+                }
+                var intent = new Intent(Intent.ActionView, global::Android.Net.Uri.Parse(address.OriginalString));
+                AndroidHost.Post(() => AndroidHost.DeliverIntent(AndroidHost.CurrentActivity, intent));
+            }
+            catch (HttpRequestException e)
+            {
+                AndroidHost.Print("browser: " + e.Message);
+            }
         }
 
         public class Builder
