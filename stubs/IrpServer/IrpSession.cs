@@ -102,6 +102,11 @@ public sealed class IrpSession(Server server, Entry domain, TcpClient tcp)
             }
             if (!tls) return Reply(type, "Request_Status", "TLS required: send STARTTLS first");
             if (type == "UPA") return Upa(m);
+            if (type == "Get_OIDC_Params")
+                return ServerData.HasCap(domain, "OIDC")
+                    ? Reply(type, "Request_Status", Ok, E("ClientID", OidcProvider.ClientId(domain)),
+                        E("Issuer", Convert.ToBase64String(Encoding.ASCII.GetBytes(server.Oidc.Authority))))
+                    : Reply(type, "Request_Status", "OIDC not offered");
             if (user == null) return Reply(type, "Request_Status", "Not authenticated");
             return type switch
             {
@@ -136,8 +141,9 @@ public sealed class IrpSession(Server server, Entry domain, TcpClient tcp)
     {
         var u = Data.User(L(m, "UserID").FirstOrDefault(), domain);
         var password = V(m, "Password");
-        if (u == null || string.IsNullOrEmpty(password) ||
-            password != u["password"] && password != ServerData.QrPassword(u))
+        // The password, the one a QR code derives, or an id token (OIDC, GSUITE) naming the user.
+        if (u == null || string.IsNullOrEmpty(password) || password != u["password"] && password != ServerData.QrPassword(u) &&
+            !u.Name.Equals(server.Oidc.IdTokenEmail(password, domain), StringComparison.OrdinalIgnoreCase))
             return Reply("UPA", "Request_Status", "Invalid user or password");
         user = u.Name;
         // A 1.0 server keeps the session's Client_Key: archives go in and come out under it.

@@ -1,5 +1,5 @@
 // Stand-in for the IRP certificate server the app enrols against (its DNS SRV answers, its IRP
-// listeners, one per domain, and its loopback HTTP side: CA certificate, CRL and OCSP).
+// listeners, one per domain, and its loopback HTTP side: CA certificate, CRL, OCSP and OIDC).
 using System.Net;
 using System.Net.Sockets;
 
@@ -11,11 +11,14 @@ public sealed class Server : IDisposable
     private readonly List<IDisposable> listeners = new();
     public ServerData Data { get; }
     public CertAuthority Ca { get; }
+    public OidcProvider Oidc { get; }
 
     private Server(string dataFile, string stateDir)
     {
         Data = ServerData.Load(dataFile);
-        Ca = new CertAuthority(stateDir, $"http://127.0.0.1:{Data.Port("http", 4880)}/");
+        var baseUrl = $"http://127.0.0.1:{Data.Port("http", 4880)}/";
+        Ca = new CertAuthority(stateDir, baseUrl);
+        Oidc = new OidcProvider(this, baseUrl);
     }
 
     /// <summary>Reads the data file, opens (or creates) the state folder and starts listening.</summary>
@@ -124,8 +127,9 @@ public sealed class Server : IDisposable
         Console.WriteLine($"[http] {req.HttpMethod} {path}");
         try
         {
-            byte[] body;
-            if (path == "/ca.cer") (res.ContentType, body) = ("application/pkix-cert", Ca.Ca.RawData);
+            byte[] body = [];
+            if (Oidc.Serve(req, res)) { }
+            else if (path == "/ca.cer") (res.ContentType, body) = ("application/pkix-cert", Ca.Ca.RawData);
             else if (path == "/ca.crl") (res.ContentType, body) = ("application/pkix-crl", Ca.Crl());
             else if (path.StartsWith("/ocsp"))
             {
@@ -139,7 +143,7 @@ public sealed class Server : IDisposable
                 else request = Convert.FromBase64String(Uri.UnescapeDataString(path["/ocsp/".Length..]));
                 (res.ContentType, body) = ("application/ocsp-response", Ca.Ocsp(request));
             }
-            else (res.StatusCode, body) = (404, []);
+            else res.StatusCode = 404;
             res.OutputStream.Write(body);
         }
         catch (Exception e)
