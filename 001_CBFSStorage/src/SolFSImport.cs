@@ -80,13 +80,13 @@ namespace CBFS_Storage
 		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		internal delegate int SolFSFileSetSizeFunc([In] IntPtr UserData, [In] UIntPtr File, ulong NewSize);
 		/// <summary>
-		/// Offset is an absolute signed 64-bit position, and Count (SizeParamIndex 3) is both the
+		/// Offset is an absolute signed 64-bit position, and Count (SizeParamIndex 4) is both the
 		/// array length and the number of bytes requested.
 		/// </summary>
 		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-		internal delegate int SolFSFileReadFunc([In] IntPtr UserData, [In] UIntPtr File, long Offset, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)] byte[] Buffer, uint Count);
+		internal delegate int SolFSFileReadFunc([In] IntPtr UserData, [In] UIntPtr File, long Offset, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 4)] byte[] Buffer, uint Count);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-		internal delegate int SolFSFileWriteFunc([In] IntPtr UserData, [In] UIntPtr File, long Offset, [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)] byte[] Buffer, uint Count);
+		internal delegate int SolFSFileWriteFunc([In] IntPtr UserData, [In] UIntPtr File, long Offset, [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 4)] byte[] Buffer, uint Count);
 
 		/// <summary>
 		/// Field order and types must match the native search record exactly, because the
