@@ -191,7 +191,7 @@ public sealed class IrpSession(Server server, Entry domain, TcpClient tcp)
             Pkcs12 = Unmark(V(m, "PKCS12")), Locked = !ServerData.Legacy(domain),
         };
         // On 1.0 the archive comes under the session's Client_Key: kept open, handed out under the asker's key.
-        if (!archive.Locked) archive.Pkcs12 = CertAuthority.Rewrap(archive.Pkcs12, clientKey, "");
+        if (!archive.Locked) archive.Pkcs12 = CertAuthority.Rewrap(archive.Pkcs12, clientKey ?? "", "");
         Ca.AddArchive(archive);
         return Reply(type, "Request_Status", Ok);
     }
