@@ -38,6 +38,8 @@
 #include <time.h>
 #include <unistd.h>
 #include <sys/statvfs.h>
+#include <sys/stat.h>
+#include <errno.h>
 #include <zlib.h>
 #include <openssl/evp.h>
 #include <openssl/rand.h>
@@ -536,8 +538,8 @@ static i32 rdall(Sto *s, u8 **out, u64 *n) {
       if ((r = s->f.rd(s->f.ud, s->tok, (i64)o, b + o, sz - o < CHUNK ? (u32)(sz - o) : CHUNK))) { free(b); return r; }
     *out = b; *n = sz; return 0;
   }
-  FILE *f = fopen(s->path, "rb"); long sz;
-  if (!f) return -1;
+  struct stat sb; FILE *f; long sz;
+  if (stat(s->path, &sb) || !S_ISREG(sb.st_mode) || !(f = fopen(s->path, "rb"))) return -1;
   fseek(f, 0, SEEK_END); sz = ftell(f); fseek(f, 0, SEEK_SET);
   b = malloc(sz > 0 ? sz : 1);
   if (sz < 0 || fread(b, 1, sz, f) != (size_t)sz) { fclose(f); free(b); return -1; }
@@ -552,7 +554,7 @@ static i32 wrall(Sto *s, const u8 *b, u64 n) {
     return s->f.fl(s->f.ud, s->tok);
   }
   FILE *f = fopen(s->path, "wb");
-  if (!f) return -17;
+  if (!f) return errno == ENOENT || errno == ENOTDIR ? -9 : errno == EACCES || errno == EROFS || errno == EPERM ? -17 : -1;
   size_t w = fwrite(b, 1, n, f);
   if (fclose(f) || w != n) return -25;
   return 0;

@@ -70,6 +70,9 @@ public class StorageJobTests : IDisposable
         {
             storage.CreateDirectory("/docs");
             Write(storage, "/docs/a.txt", "kept");
+            storage.FlushBuffers();
+            storage.Reopen();
+            Write(storage, "/docs/b.txt", "after reopen");
             storage.Close();
         }
         SolFSStorage probe = new SolFSStorage();
@@ -77,9 +80,18 @@ public class StorageJobTests : IDisposable
         File.WriteAllText(PathOf("plain.txt"), "not a container");
         Assert.False(probe.IsSolFSStorage(PathOf("plain.txt")));
 
-        using SolFSStorage again = Storage("c.st", StorageOpenMode.somOpenExisting);
-        Assert.Equal("kept", Read(again, "/docs/a.txt"));
-        Assert.Equal("logo text", again.Logo);
+        using (SolFSStorage again = Storage("c.st", StorageOpenMode.somOpenExisting))
+        {
+            Assert.Equal("kept", Read(again, "/docs/a.txt"));
+            Assert.Equal("after reopen", Read(again, "/docs/b.txt"));
+            Assert.Equal("logo text", again.Logo);
+        }
+        using SolFSStorage strict = new SolFSStorage { FileName = PathOf("c.st"), PathSeparator = '\\', CaseSensitive = true, ReadOnly = true };
+        strict.Open(StorageOpenMode.somOpenExisting);
+        Assert.True(strict.ReadOnly);
+        Assert.True(strict.FileExists("\\docs\\a.txt"));
+        Assert.False(strict.FileExists("\\DOCS\\A.TXT"));
+        Assert.Equal(SolFSErrorCode.errStorageReadOnly, Assert.Throws<ESolFSError>(() => strict.CreateDirectory("\\new")).ErrorCode);
     }
 
     // A container kept in memory through the OnFile* handlers; handle 0 is a legal handle.
