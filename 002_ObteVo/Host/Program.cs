@@ -100,7 +100,7 @@ namespace ObteVo.Host
             {
                 case "quit": return false;
                 case "show": break;
-                case "back": Back(); break;
+                case "back": return Back();
                 case "tap": Tap(arg); break;
                 case "type": Type(words.ElementAtOrDefault(1), words.ElementAtOrDefault(2) ?? ""); break;
                 case "open": AndroidHost.DeliverIntent(Activity, new Intent(Intent.ActionView, Android.Net.Uri.Parse(arg))); break;
@@ -135,11 +135,13 @@ namespace ObteVo.Host
             else foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>()) tap.SendTapped(view);
         }
 
-        public static void Back()
+        /// <summary>Back on the first page closes the app, as Android finishes the activity.</summary>
+        public static bool Back()
         {
             var main = Application.Current.MainPage;
             if (main.Navigation.ModalStack.Count > 0) main.Navigation.PopModalAsync();
-            else if (!main.SendBackButtonPressed()) Console.WriteLine("back at the first page: the app stays open");
+            else if (!main.SendBackButtonPressed()) return false;
+            return true;
         }
 
         public static void Print()
@@ -203,7 +205,7 @@ namespace ObteVo.Host
                 {
                     var i = 0;
                     foreach (var cell in Cells(list))
-                        shown.Add(new Shown($"{name}/{i++}", cell.GetType().Name, (cell as TextCell)?.Text ?? ""));
+                        shown.Add(new Shown($"{name}/{i++}", cell.GetType().Name, (cell as TextCell)?.Text + ((cell as ImageCell)?.ImageSource is FileImageSource icon ? $" [{icon.File}]" : "")));
                 }
             }
         }

@@ -63,7 +63,7 @@ namespace ObteVo.Droid
             }
             else if (intent?.GetStringExtra(Config.KEY_NOTIFICATION_SERIAL_NO) is string serialNo)
             {
-                NotificationManager.HandleRenewNotification(intent.GetStringExtra(Config.KEY_NOTIFICATION_EMAIL), serialNo);
+                ObteVo.Utils.NotificationManager.HandleRenewNotification(intent.GetStringExtra(Config.KEY_NOTIFICATION_EMAIL), serialNo);
             }
         }
 
