@@ -1,8 +1,13 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Android.App;
 using ObteVo.Data.Manager;
+using ObteVo.Data.Table;
+using ObteVo.Utils;
 using ObteVo.Host;
 using ObteVo.Views;
 using Xamarin.Essentials;
@@ -48,6 +53,39 @@ namespace ObteVo.Tests
             var names = Phone.Views().Select(v => v.Name).ToList();
             Assert.Contains("etUserId", names);
             Assert.Contains("btnLogin", names);
+        }
+
+        [Fact]
+        public void Start_WithAStoredCertificate_OpensOnItsCardAndTheCardOpensItsInfo()
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=Carol Card, O=Card Org, E=carol@plain.test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddEmailAddress("carol@plain.test");
+            request.CertificateExtensions.Add(san.Build());
+            using var x509 = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(200));
+            StartWithoutCertificates();
+            new TCertificate
+            {
+                name = "Carol Card", uid = "carol@plain.test", email = "carol@plain.test", certProvider = "Carol Card", organization = "Card Org",
+                validityTime = x509.NotAfter.ToUnixTimestamp(), validUpto = x509.NotAfter.ToString("dd MMM yyyy"),
+                certificate = Convert.ToBase64String(x509.RawData), serialNo = x509.SerialNumber, renewalPeriod = 30, mobile = "", country = ""
+            }.Insert();
+            try
+            {
+                Phone.Start();
+                Assert.IsType<CertificatesHome>(Phone.CurrentPage);
+                Assert.Contains(Phone.Views(), v => v.Text == "Card Org");
+
+                Phone.Tap("cvCertificates");
+                Phone.Settle();
+                Assert.IsType<CertificateInfo>(Phone.CurrentPage);
+                Assert.Contains(Phone.Views(), v => v.Text == "E-mail: carol@plain.test");
+            }
+            finally
+            {
+                foreach (var cert in CertificateManager.Instance.GetAll()) CertificateManager.Instance.RemoveCert(cert.id);
+            }
         }
 
         [Fact]
