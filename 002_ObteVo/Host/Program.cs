@@ -104,10 +104,23 @@ namespace ObteVo.Host
                 case "tap": Tap(arg); break;
                 case "type": Type(words.ElementAtOrDefault(1), words.ElementAtOrDefault(2) ?? ""); break;
                 case "open": AndroidHost.DeliverIntent(Activity, new Intent(Intent.ActionView, Android.Net.Uri.Parse(arg))); break;
+                case "alarms": Alarms(); break;
+                case "fire": if (!int.TryParse(arg, out var alarm) || !AndroidHost.FireAlarm(alarm)) Console.WriteLine("no alarm " + arg); break;
+                case "notification": if (!int.TryParse(arg, out var posted) || !AndroidHost.TapNotification(posted)) Console.WriteLine("no notification " + arg); break;
                 case null: break;
-                default: Console.WriteLine("commands: type NAME TEXT, tap NAME, back, open URI, show, quit"); break;
+                default: Console.WriteLine("commands: type NAME TEXT, tap NAME, back, open URI, alarms, fire ID, notification ID, show, quit"); break;
             }
             return true;
+        }
+
+        /// <summary>Prints the alarms set and the notifications posted.</summary>
+        public static void Alarms()
+        {
+            lock (AndroidHost.Alarms)
+                foreach (var a in AndroidHost.Alarms.OrderBy(a => a.TriggerAtMillis))
+                    Console.WriteLine($"alarm {a.Id} at {DateTimeOffset.FromUnixTimeMilliseconds(a.TriggerAtMillis).LocalDateTime:yyyy-MM-dd HH:mm}");
+            lock (AndroidHost.Notifications)
+                foreach (var n in AndroidHost.Notifications) Console.WriteLine($"notification {n.Id} {n.ContentTitle}: {n.ContentText}");
         }
 
         public static void Type(string name, string text)

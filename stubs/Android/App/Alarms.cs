@@ -256,3 +256,15 @@ namespace Android.OS
         }
     }
 }
+
+namespace Android
+{
+    /// <summary>The platform's own resources: the icon a notification shows.</summary>
+    public static class Resource
+    {
+        public static class Drawable
+        {
+            public const int IcPopupReminder = 0x01080064;
+        }
+    }
+}
