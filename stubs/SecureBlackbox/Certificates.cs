@@ -138,6 +138,7 @@ namespace SBX509
             return 0;
         }
 
+        // No job reaches this (it needs a Get_CA_Certs reply the app never asks for); it loads the first PEM certificate.
         public int LoadFromBufferPEM(byte[] buffer, string password)
         {
             Set(X509Certificate2.CreateFromPem(Encoding.ASCII.GetString(buffer)));
@@ -168,21 +169,9 @@ namespace SBX509
             }
         }
 
-        /// <summary>Key as PEM, encrypted with password or plain; 0 = success.</summary>
-        public int LoadKeyFromBufferAuto(byte[] buffer, int offset, int count, string password)
-        {
-            var pem = Encoding.ASCII.GetString(buffer, offset, count);
-            foreach (AsymmetricAlgorithm key in new AsymmetricAlgorithm[] { RSA.Create(), ECDsa.Create() })
-                using (key)
-                    try
-                    {
-                        if (pem.Contains("ENCRYPTED")) key.ImportFromEncryptedPem(pem, password);
-                        else key.ImportFromPem(pem);
-                        return JoinKey(key);
-                    }
-                    catch (Exception) { }
-            return ErrorInvalidData;
-        }
+        // No job reaches this (ParseCert has no caller): compile surface only.
+        public int LoadKeyFromBufferAuto(byte[] buffer, int offset, int count, string password) =>
+            throw new NotSupportedException("Loading an encrypted key PEM");
 
         int JoinKey(AsymmetricAlgorithm key)
         {
@@ -224,6 +213,7 @@ namespace SBX509Ext
 {
     public enum TSBGeneralName { gnRFC822Name, gnDNSName, gnUniformResourceIdentifier, gnOtherName, gnOther }
 
+    // No job fills an otherName (the address book's JabberId is never set); written and read all the same.
     public class TElOtherName
     {
         /// <summary>OID as DER content octets.</summary>
@@ -492,6 +482,7 @@ namespace SBPKCS10
 
         public TElX509Name Subject { get; } = new TElX509Name();
         public TElCertificateExtensions Extensions { get; } = new TElCertificateExtensions();
+        // No job reaches this (set only by the private CreateCsr, which has no caller): compile surface only.
         public bool PreserveKeyMaterial { get; set; }
 
         /// <summary>pkAlg 0 RSA (bits 2048/4096) or 21 EC (bits 256/384/521); sigAlg 8 SHA256withRSA, 18 SHA256withECDSA.</summary>
@@ -530,7 +521,7 @@ namespace SBPKCS10
             return request != null;
         }
 
-        /// <summary>The private key as encrypted PKCS#8 PEM.</summary>
+        /// <summary>The private key as encrypted PKCS#8 PEM. No job reaches it (the private CreateCsr has no caller).</summary>
         public bool SaveKeyToBufferPEM(out byte[] buffer, string password)
         {
             buffer = key == null ? null : Encoding.ASCII.GetBytes(key.ExportEncryptedPkcs8PrivateKeyPem(password,

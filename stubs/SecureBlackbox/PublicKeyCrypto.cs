@@ -32,7 +32,7 @@ namespace SBPublicKeyCrypto
                 ref output, outOffset, ref outSize);
         }
 
-        /// <summary>Needs the certificate's private key; two passes as Encrypt.</summary>
+        /// <summary>Needs the certificate's private key; two passes as Encrypt. No job reaches it (DecryptPassphrase has no caller).</summary>
         public bool Decrypt(byte[] input, int inOffset, int inCount, ref byte[] output, int outOffset, ref int outSize)
         {
             using var rsa = KeyMaterial.Certificate.GetRSAPrivateKey()
