@@ -22,8 +22,9 @@ namespace ObteVo.Utils
         internal const string KEY_THEME = "AppTheme";
         internal const string KEY_DB_VERSION = "DB_VERSION";
 
-        internal const string DNS_GOOGLE = "8.8.8.8";
-        internal const string DNS_CLOUDFLARE = "1.1.1.1";
+        /// <summary>Public fallback resolvers; the setting OBTEVO_PUBLIC_DNS replaces both.</summary>
+        internal static readonly string DNS_GOOGLE = System.Environment.GetEnvironmentVariable("OBTEVO_PUBLIC_DNS") ?? "8.8.8.8";
+        internal static readonly string DNS_CLOUDFLARE = System.Environment.GetEnvironmentVariable("OBTEVO_PUBLIC_DNS") ?? "1.1.1.1";
 
         internal const string IRP_SERVICE_NAME = "irp";
         

@@ -723,7 +723,7 @@ namespace ObteVo.Views
             DateTime newCertTime = DateTime.UtcNow;
             // Under DUALKEYPAIR one certificate serves both signing and encryption, so no separate
             // signing certificate is enrolled below.
-            var certType = ioClient.IsSupported(Capability.DUALKEYPAIR) ? SMCertificateType.kDualUsage : SMCertificateType.kSignOnly;
+            var certType = ioClient.IsSupported(Capability.DUALKEYPAIR) ? SMCertificateType.kDualUsage : SMCertificateType.kEncOnly;
 
             newEncCert = GetValidCert(false);
             if (newEncCert == null)

@@ -32,8 +32,8 @@ namespace ObteVo.IrpRef.Dns {
             }
             // Fallback resolvers are appended after the local ones, so they are asked only when
             // every local server gave nothing.
-            dnsServerList.Add("8.8.8.8");
-            dnsServerList.Add("1.1.1.1");
+            dnsServerList.Add(Config.DNS_GOOGLE);
+            dnsServerList.Add(Config.DNS_CLOUDFLARE);
             foreach (var dns in dnsServerList) {
                 var records = GetDnsRecords(dns, "irp", "tcp", domain, "sslExplicit");
                 if (records.IsNotNullNorEmpty()) {
