@@ -177,6 +177,7 @@ namespace ObteVo.Tests
                 return Encoding.ASCII.GetString(q, 12, end - 12);
             });
             Phone.Start();
+            var networkResolvers = Environment.GetEnvironmentVariable("ANDROID_DNS_SERVERS");
             Environment.SetEnvironmentVariable("ANDROID_DNS_SERVERS", "127.0.0.3");
             try
             {
@@ -187,7 +188,7 @@ namespace ObteVo.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("ANDROID_DNS_SERVERS", null);
+                Environment.SetEnvironmentVariable("ANDROID_DNS_SERVERS", networkResolvers);
             }
         }
 
