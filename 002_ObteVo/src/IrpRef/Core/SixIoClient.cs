@@ -1409,8 +1409,31 @@ namespace ObteVo.IrpRef.Core
             return null;
         }
 
+        /// <summary>
+        /// Connects to the first server of the uid's domain that answers (DNS SRV, as
+        /// IRPClientManagerV2 finds them), puts the client certificate in use and starts TLS; the
+        /// outcome comes through StartTlsResponse, a failure to connect through the callback.
+        /// </summary>
         public bool Open(string uid)
         {
+            try
+            {
+                foreach (var ep in new ObteVo.IrpRef.Dns.DnsManager().GetEndPoints(uid))
+                {
+                    // Open(Socket) hands the constructor's client certificate to the TLS layer.
+                    if (Open(ep.Address, ep.Port))
+                    {
+                        StartTls();
+                        return true;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Log.E(TAG, e);
+            }
+
+            callback?.UpdateStatus(Droid.SixResources.ErrOpenSoc, true);
             return false;
         }
 
