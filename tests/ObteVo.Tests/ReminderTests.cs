@@ -46,6 +46,8 @@ namespace ObteVo.Tests
         {
             foreach (var cert in CertificateManager.Instance.GetAll()) CertificateManager.Instance.RemoveCert(cert.id);
             NotificationManager.RemoveNotificationForUser(Uid);
+            AndroidHost.Alarms.Clear();
+            AndroidHost.Notifications.Clear();
         }
 
         /// <summary>A dual-use e-mail certificate of the test CA for Uid, ending in DAYS days, kept as the
