@@ -270,6 +270,7 @@ namespace ObteVo.Views
                         ioClient.Close();
                         SecureStorage.Remove(iCert.serialNo);
                         CertificateManager.Instance.RemoveCert(iCert.id);
+                        NotificationManager.RemoveNotificationForCertificate(iCert.serialNo);
                         accountInfo.Certificates.Remove(iCert);
                         iCert = CertHelper.GetDisplayCert(accountInfo);
                         // UI changes happen on the main thread because this handler is not called
