@@ -148,9 +148,10 @@ namespace ObteVo.Host
             else foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>()) tap.SendTapped(view);
         }
 
-        /// <summary>Back on the first page closes the app, as Android finishes the activity.</summary>
+        /// <summary>Back closes an open browser page; on the first page it closes the app, as Android finishes the activity.</summary>
         public static bool Back()
         {
+            if (AndroidHost.CloseBrowser()) return true;
             var main = Application.Current.MainPage;
             if (main.Navigation.ModalStack.Count > 0) main.Navigation.PopModalAsync();
             else if (!main.SendBackButtonPressed()) return false;

@@ -1,6 +1,7 @@
 // Stands in for Xamarin.Auth's OAuth2Authenticator (native-browser code flow): GetUI gives the browser
-// intent to the authorize address; OnPageLoading takes the redirect, trades its code at the token
-// address over HTTP, and raises Completed or Error.
+// intent to the authorize address; OnPageLoading takes the redirect (token fields as they are; a code
+// traded over HTTP at a loopback token address only, nothing is sent off this machine; no fields: cancelled),
+// and raises Completed or Error.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,8 +78,10 @@ namespace Xamarin.Auth
                 Error?.Invoke(this, new AuthenticatorErrorEventArgs(values.TryGetValue("error_description", out var d) ? d : error));
             else if (values.ContainsKey("access_token"))
                 Completed?.Invoke(this, new AuthenticatorCompletedEventArgs(ToAccount(values)));
-            else if (values.TryGetValue("code", out var code))
+            else if (values.TryGetValue("code", out var code) && accessTokenUrl.IsLoopback)
                 Task.Run(() => RequestToken(code));
+            else if (values.ContainsKey("code"))
+                Error?.Invoke(this, new AuthenticatorErrorEventArgs("token address " + accessTokenUrl.Host + " can't be reached from this machine"));
             else
                 Completed?.Invoke(this, new AuthenticatorCompletedEventArgs(null));
         }

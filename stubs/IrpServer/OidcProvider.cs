@@ -110,6 +110,12 @@ public sealed class OidcProvider(Server server, string baseUrl)
         return signed + "." + B64Url(rsa.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
     }
 
+    /// <summary>What a Google sign-in of the user (GSUITE domain) hands back to the app: the redirect with the
+    /// token fields, its id token naming the user. Printed at start for the host's `open`.</summary>
+    public string GoogleRedirect(Entry domain, string user) =>
+        "com.lormetia.obtevo:/oauth2redirect#token_type=Bearer&access_token=" + B64Url(RandomNumberGenerator.GetBytes(24)) +
+        "&id_token=" + IdToken(new Grant(domain, user, null, null, null));
+
     /// <summary>The e-mail claim of an id token given as a UPA password: on an OIDC domain the token
     /// must be this provider's (signature, issuer, audience, expiry); on a GSUITE domain, whose
     /// sign-in service can't be reached from here, only its claims are read. Null if not accepted.</summary>

@@ -12,5 +12,8 @@ foreach (var domain in server.Data.Domains)
     Console.WriteLine($"domain {domain.Name}: IRP 127.0.0.1:{domain["port"]}, version {domain["version"] ?? "1.0"}, {domain["caps"]}");
 foreach (var user in server.Data.Users.Values.Where(u => u["qrsalt"] != null))
     Console.WriteLine($"QR code of {user.Name}: {ServerData.QrCode(user)}");
+foreach (var domain in server.Data.Domains.Where(d => ServerData.HasCap(d, "GSUITE")))
+    foreach (var user in server.Data.Users.Values.Where(u => u.Name.EndsWith("@" + domain.Name, StringComparison.OrdinalIgnoreCase)))
+        Console.WriteLine($"Google sign-in of {user.Name}: open {server.Oidc.GoogleRedirect(domain, user.Name)}");
 Console.WriteLine($"IrpServer ready (state in {stateDir})");
 await Task.Delay(Timeout.Infinite);

@@ -37,6 +37,15 @@ namespace ObteVo.Droid
             HandleIntent(intent);
         }
 
+        /// <summary>
+        /// Back in the app from the browser with no redirect: an OIDC sign-in still waiting was cancelled.
+        /// </summary>
+        protected override void OnResume()
+        {
+            base.OnResume();
+            OIDCAuthCallback?.Invoke(null);
+        }
+
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);

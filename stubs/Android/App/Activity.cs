@@ -24,6 +24,10 @@ namespace Android.App
         {
         }
 
+        protected internal virtual void OnResume()
+        {
+        }
+
         protected internal virtual void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
         }
@@ -31,7 +35,10 @@ namespace Android.App
         public override void StartActivity(Intent intent)
         {
             if (intent.Action == Intent.ActionView && intent.Data != null)
+            {
+                AndroidHost.BrowserOpen = true;
                 AndroidHost.Print("open " + intent.Data);
+            }
             else
                 AndroidHost.Print("start " + (intent.Action ?? intent.Component?.Name));
         }

@@ -31,6 +31,9 @@ namespace Android.App
 
         public static Activity CurrentActivity { get; set; }
 
+        /// <summary>A browser page the app opened shows over the activity (until an intent brings the app back).</summary>
+        public static bool BrowserOpen { get; set; }
+
         /// <summary>PKCS#12 archives handed to the system certificate installer.</summary>
         public static List<byte[]> InstalledCertificates { get; } = new List<byte[]>();
 
@@ -108,7 +111,17 @@ namespace Android.App
 
         public static void DeliverIntent(Activity activity, Intent intent)
         {
+            BrowserOpen = false;
             activity.OnNewIntent(intent);
+        }
+
+        /// <summary>The user goes back from an open browser page: it closes and the activity resumes. False if none is open.</summary>
+        public static bool CloseBrowser()
+        {
+            if (!BrowserOpen) return false;
+            BrowserOpen = false;
+            CurrentActivity.OnResume();
+            return true;
         }
     }
 

@@ -1,6 +1,7 @@
 // Stands in for AndroidX Custom Tabs (the in-app browser the OIDC sign-in opens) and the
 // CurrentActivity plugin; the browser's page shows on the host as "open ADDRESS". For a loopback
-// address the browser follows the server's redirects and hands an app-scheme address to the activity.
+// address the browser follows the server's redirects and hands an app-scheme address to the activity;
+// the host's `back` while the page shows closes it (AndroidHost.CloseBrowser) and the activity resumes.
 using System.Net.Http;
 using System.Threading.Tasks;
 using Android.App;
@@ -32,6 +33,7 @@ namespace AndroidX.Browser.CustomTabs
         public void LaunchUrl(Context context, global::Android.Net.Uri url)
         {
             Intent.Data = url;
+            AndroidHost.BrowserOpen = true;
             AndroidHost.Print("open " + url);
             var address = new System.Uri(url.ToString());
             if (address.IsLoopback && address.Scheme.StartsWith("http")) Task.Run(() => Follow(address));

@@ -19,10 +19,9 @@ namespace ObteVo.IrpRef.Util {
         }
 
         public static void E(string cls, Exception ex) {
-            // Logs the message and then the stack trace as two separate lines; a null exception
-            // throws here.
-            Print("[" + cls + "] [Error]: " + ex.Message);
-            Print(ex.StackTrace);
+            // Logs the message and then the stack trace as two separate lines.
+            Print("[" + cls + "] [Error]: " + ex?.Message);
+            Print(ex?.StackTrace);
         }
 
         public static void LogSuccess(string log, string cls = "ObteVo") {
