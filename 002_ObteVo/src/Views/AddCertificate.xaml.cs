@@ -251,7 +251,16 @@ namespace ObteVo.Views
 
             // Always works on the head of the archive. Only a successful unlock removes that head,
             // so a wrong passphrase leaves the same entry in place for another try.
-            var unlockedCert = CertHelper.Pkcs12ToX509(userLockedArchive[0].Value, userEnteredPassphrase);
+            X509Certificate2 unlockedCert = null;
+            try
+            {
+                unlockedCert = CertHelper.Pkcs12ToX509(userLockedArchive[0].Value, userEnteredPassphrase);
+            }
+            catch (CryptographicException ce)
+            {
+                // A wrong passphrase does not open the archive: handled below like a missing key.
+                Log.E(TAG, ce);
+            }
             if (unlockedCert == null || !unlockedCert.HasPrivateKey)
             {
                 //pk is never null in our case, so we check privateKey boolean attr
@@ -937,11 +946,12 @@ namespace ObteVo.Views
                     etUnlockPassphrase.Text = "";
                     tvUnlockPassTitle.TextColor = "Lbl".ToColor();
                     tvUnlockPassTitle.Text = SixResources.StUnlockPassphrase;
-                    tvCertIssedFor.Text = iCert.SubjectName.CommonName ?? "";
-                    tvCertIssedBy.Text = iCert.IssuerName.CommonName ?? "";
-                    tvCertValidFrom.Text = iCert.ValidFrom.ToString("dd MMM yyyy HH:mm:ss") ?? "";
-                    tvCertValidTill.Text = iCert.ValidTo.ToString("dd MMM yyyy HH:mm:ss") ?? "";
-                    tvCertSerialNo.Text = iCert.SerialNumber?.ParseSerialNo() ?? "";
+                    // A locked archive opens only under its passphrase, so iCert may be null here.
+                    tvCertIssedFor.Text = iCert?.SubjectName.CommonName ?? "";
+                    tvCertIssedBy.Text = iCert?.IssuerName.CommonName ?? "";
+                    tvCertValidFrom.Text = iCert?.ValidFrom.ToString("dd MMM yyyy HH:mm:ss") ?? "";
+                    tvCertValidTill.Text = iCert?.ValidTo.ToString("dd MMM yyyy HH:mm:ss") ?? "";
+                    tvCertSerialNo.Text = iCert?.SerialNumber?.ParseSerialNo() ?? "";
                     unlockPopupView.Show();
                 });
             }
