@@ -272,7 +272,9 @@ namespace ObteVo.Views
                         CertificateManager.Instance.RemoveCert(iCert.id);
                         NotificationManager.RemoveNotificationForCertificate(iCert.serialNo);
                         accountInfo.Certificates.Remove(iCert);
-                        iCert = CertHelper.GetDisplayCert(accountInfo);
+                        // The account's last certificate stays shown until OK takes the card away.
+                        if (accountInfo.Certificates.Count > 0)
+                            iCert = CertHelper.GetDisplayCert(accountInfo);
                         // UI changes happen on the main thread because this handler is not called
                         // there.
                         Device.InvokeOnMainThreadAsync(() =>
