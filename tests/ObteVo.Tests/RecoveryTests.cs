@@ -170,7 +170,9 @@ namespace ObteVo.Tests
             Phone.Type("etUnlockPassphrase", "right");
             Phone.Tap("btnUnlock");
             Assert.False(TestServer.Shows("unlockPopupView"));
-            TestServer.RunUntil(() => TestServer.Shows("newCertPassPopup") || TestServer.Shows("fErrButton") || TestServer.Shows("btnDone"));
+            // The unlocked (self-signed) certificate is no valid encryption certificate: a new key asks for its passphrase.
+            Assert.True(TestServer.RunUntil(() => TestServer.Shows("newCertPassPopup") || TestServer.Shows("fErrButton")), TestServer.Status);
+            Assert.True(TestServer.Shows("newCertPassPopup"), TestServer.Status);
         }
     }
 }
