@@ -137,7 +137,7 @@ namespace ObteVo.Tests
             using var ca = new CaHttp();
             X509Certificate2 User(byte serial, bool ocsp)
             {
-                    var req = NewRequest("CN=user" + serial, Key);
+                var req = NewRequest("CN=user" + serial, Key);
                 req.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(
                     ocsp ? new[] { ca.Url + "ocsp" } : null, new[] { ca.Url + "ca.cer" }));
                 req.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension(new[] { ca.Url + "ca.crl" }));
@@ -157,9 +157,12 @@ namespace ObteVo.Tests
         [Fact]
         public async Task GetEndPointsReadsTheSrvAnswerOfTheNetworksResolver()
         {
-            // The network's resolver is a loopback one answering _irp._tcp.example.org with two records;
-            // the second names its target by a compression pointer to the first.
-            using var resolver = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 53));
+            // The network's resolver is a loopback one (on an address of its own, so parallel runs don't meet)
+            // answering _irp._tcp.example.org with two records; the second names its target by a compression
+            // pointer to the first.
+            var address = new IPAddress(new byte[] { 127, 53, (byte)Random.Shared.Next(256), (byte)Random.Shared.Next(1, 255) });
+            using var resolver = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true };
+            resolver.Client.Bind(new IPEndPoint(address, 53));
             var answered = Task.Run(async () =>
             {
                 var query = await resolver.ReceiveAsync();
@@ -178,13 +181,13 @@ namespace ObteVo.Tests
             });
             Phone.Start();
             var networkResolvers = Environment.GetEnvironmentVariable("ANDROID_DNS_SERVERS");
-            Environment.SetEnvironmentVariable("ANDROID_DNS_SERVERS", "127.0.0.3");
+            Environment.SetEnvironmentVariable("ANDROID_DNS_SERVERS", address.ToString());
             try
             {
                 var endPoints = new DnsManager().GetEndPoints("Alice@Example.ORG");
 
                 Assert.Equal(new[] { "127.0.0.1:4801", "127.0.0.1:4802" }, endPoints.Select(e => e.ToString()));
-                Assert.Equal("\u0004_irp\u0004_tcp\u0007example\u0003org", await answered);
+                Assert.Equal("\u0004_irp\u0004_tcp\u0007example\u0003org", await answered.WaitAsync(Wait));
             }
             finally
             {
@@ -287,7 +290,7 @@ namespace ObteVo.Tests
 
             public TlsPeer(int validDays)
             {
-                    var req = NewRequest("CN=irp.example.org", Key);
+                var req = NewRequest("CN=irp.example.org", Key);
                 var cert = validDays > 0 ? Issue(req, new byte[] { 3 }, validDays)
                     : req.Create(Ca, DateTimeOffset.UtcNow.AddDays(-30), DateTimeOffset.UtcNow.AddDays(validDays), new byte[] { 4 });
                 cert = X509CertificateLoader.LoadPkcs12(cert.CopyWithPrivateKey(Key).Export(X509ContentType.Pkcs12), null);
