@@ -125,15 +125,15 @@ public sealed class CertAuthority
     }
 
     /// <summary>Issues a certificate from a PKCS#10 request: its subject, and its key usage,
-    /// extended key usage and subject alternative name extensions.</summary>
-    public IssuedCert Issue(string csrPem, string name, string created)
+    /// extended key usage and subject alternative name extensions, valid for the days given.</summary>
+    public IssuedCert Issue(string csrPem, string name, string created, int days = 365)
     {
         var req = CertificateRequest.LoadSigningRequestPem(csrPem, HashAlgorithmName.SHA256,
             CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1);
         var kept = req.CertificateExtensions.Where(e => e.Oid?.Value is "2.5.29.15" or "2.5.29.37" or "2.5.29.17").ToList();
         req.CertificateExtensions.Clear();
         kept.ForEach(req.CertificateExtensions.Add);
-        using var cert = Sign(req, 365, out var serial);
+        using var cert = Sign(req, days, out var serial);
         var issued = new IssuedCert { Serial = serial, Name = name, Created = created, Pem = cert.ExportCertificatePem() };
         lock (gate)
         {

@@ -164,7 +164,8 @@ public sealed class IrpSession(Server server, Entry domain, TcpClient tcp)
     {
         var name = L(m, "CSR_Name").FirstOrDefault();
         if (!user.Equals(name, StringComparison.OrdinalIgnoreCase)) return Reply(type, "Request_Status", "CSR name is not the user");
-        var issued = Ca.Issue(Unmark(V(m, "CSR")), user, V(m, "Created"));
+        var days = int.TryParse(Data.Users[user]["days"], out var d) ? d : 365;
+        var issued = Ca.Issue(Unmark(V(m, "CSR")), user, V(m, "Created"), days);
         Console.WriteLine($"[irp {domain.Name}] issued {issued.Serial} for {user} ({issued.Created})");
         return Reply(type, "Request_Status", Ok);
     }

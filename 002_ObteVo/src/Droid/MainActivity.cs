@@ -55,6 +55,12 @@ namespace ObteVo.Droid
             }
         }
 
+        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
+        {
+            base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            PermissionHelper.OnRequestPermissionsResult(requestCode, grantResults);
+        }
+
         /// <summary>
         /// Auth redirects come back as the intent's address; a reminder tap carries the
         /// certificate's uid and serial number as extras.

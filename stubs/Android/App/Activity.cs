@@ -57,6 +57,19 @@ namespace Android.App
             AndroidHost.Post(() => OnActivityResult(requestCode, Result.Canceled, null));
         }
 
+        /// <summary>The system's permission dialog: the user grants them all; the answer is posted to the activity.</summary>
+        public void RequestPermissions(string[] permissions, int requestCode)
+        {
+            lock (AndroidHost.GrantedPermissions) AndroidHost.GrantedPermissions.UnionWith(permissions);
+            AndroidHost.Print("permission granted: " + string.Join(", ", permissions));
+            var results = System.Array.ConvertAll(permissions, _ => global::Android.Content.PM.Permission.Granted);
+            AndroidHost.Post(() => OnRequestPermissionsResult(requestCode, permissions, results));
+        }
+
+        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, global::Android.Content.PM.Permission[] grantResults)
+        {
+        }
+
         public virtual void Finish()
         {
         }

@@ -37,6 +37,9 @@ namespace Android.App
         /// <summary>PKCS#12 archives handed to the system certificate installer.</summary>
         public static List<byte[]> InstalledCertificates { get; } = new List<byte[]>();
 
+        /// <summary>Runtime permissions the app was granted (kept while the process runs).</summary>
+        public static HashSet<string> GrantedPermissions { get; } = new HashSet<string>();
+
         /// <summary>Alarms set on the alarm service, not yet fired or cancelled.</summary>
         public static List<Alarm> Alarms { get; } = new List<Alarm>();
 

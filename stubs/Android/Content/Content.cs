@@ -42,8 +42,12 @@ namespace Android.Content
 
         public global::Android.Content.PM.PackageManager PackageManager { get; } = new global::Android.Content.PM.PackageManager();
 
-        /// <summary>Every permission the app asks for is granted on this device.</summary>
-        public global::Android.Content.PM.Permission CheckSelfPermission(string permission) => global::Android.Content.PM.Permission.Granted;
+        /// <summary>Granted once the app has asked for it (Activity.RequestPermissions): this device's user grants every request.</summary>
+        public global::Android.Content.PM.Permission CheckSelfPermission(string permission)
+        {
+            lock (AndroidHost.GrantedPermissions)
+                return AndroidHost.GrantedPermissions.Contains(permission) ? global::Android.Content.PM.Permission.Granted : global::Android.Content.PM.Permission.Denied;
+        }
 
         public object GetSystemService(string name)
         {
