@@ -155,7 +155,7 @@ namespace ObteVo.Tests
         }
 
         [Fact]
-        public async Task GetEndPointsReadsTheSrvAnswerOfTheNetworksResolver()
+        public void GetEndPointsReadsTheSrvAnswerOfTheNetworksResolver()
         {
             // The network's resolver is a loopback one (on an address of its own, so parallel runs don't meet)
             // answering _irp._tcp.example.org with two records; the second names its target by a compression
@@ -187,7 +187,8 @@ namespace ObteVo.Tests
                 var endPoints = new DnsManager().GetEndPoints("Alice@Example.ORG");
 
                 Assert.Equal(new[] { "127.0.0.1:4801", "127.0.0.1:4802" }, endPoints.Select(e => e.ToString()));
-                Assert.Equal("\u0004_irp\u0004_tcp\u0007example\u0003org", await answered.WaitAsync(Wait));
+                // Waited for here, not awaited: after Phone.Start an await would resume on the app's main-thread queue.
+                Assert.Equal("\u0004_irp\u0004_tcp\u0007example\u0003org", answered.WaitAsync(Wait).Result);
             }
             finally
             {
