@@ -2949,6 +2949,9 @@ namespace CBFS_Storage
     #region Open and Create Methods
     protected void PreOpen()
     {
+      // Close frees the callback key; an instance opened again registers itself anew.
+      if (m_This == IntPtr.Zero)
+        CreateHash();
     }
     /// <summary>
     /// Runs after every successful native create or open. The handle is stored and m_Active is set
@@ -3034,6 +3037,7 @@ namespace CBFS_Storage
           if (m_Storage != IntPtr.Zero)
           Close();
         PreOpen();
+        m_FileName = fileName;
         IntPtr aStorage = IntPtr.Zero;
         // Transactions, access-time updates, case sensitivity and the separator are fixed at
         // creation from the fields, so they must be set before this call.
@@ -3064,6 +3068,7 @@ namespace CBFS_Storage
           if (m_Storage != IntPtr.Zero)
           Close();
         PreOpen();
+        m_FileName = fileName;
         IntPtr aStorage = IntPtr.Zero;
         CheckStorageResult(SolFSImport.Storage6CreateCB(out aStorage, fileName, overwrite, pageSize, partSize, m_MaxNonPagedNameLength, logo,
             m_PathSeparator, m_CaseSensitive, m_UseTransactions, m_UseAccessTime, m_This,
@@ -3173,6 +3178,7 @@ namespace CBFS_Storage
           if (m_Storage != IntPtr.Zero)
           Close();
         PreOpen();
+        m_FileName = fileName;
         IntPtr aStorage = IntPtr.Zero;
         CheckStorageResult(SolFSImport.Storage6Open(out aStorage, fileName, readOnly,
             m_PathSeparator, m_CaseSensitive, m_UseTransactions, m_UseAccessTime, m_UseSystemCache));
@@ -3200,6 +3206,7 @@ namespace CBFS_Storage
           if (m_Storage != IntPtr.Zero)
           Close();
         PreOpen();
+        m_FileName = fileName;
         IntPtr aStorage = IntPtr.Zero;
         CheckStorageResult(SolFSImport.Storage6OpenCB(out aStorage, fileName, readOnly, m_PathSeparator, m_CaseSensitive, m_UseTransactions, 
             m_UseAccessTime,

@@ -159,6 +159,31 @@ public class StorageJobTests : IDisposable
     }
 
     [Fact]
+    public void CallbackContainerClosedAndOpenedAgainReadsThroughItsHandlers()
+    {
+        MemoryDisk disk = new MemoryDisk();
+        using SolFSStorage storage = disk.Create("again.st");
+        Write(storage, "/r.txt", "through handlers");
+        storage.Close();
+        storage.Open(StorageOpenMode.somOpenExisting);
+        Assert.Equal("through handlers", Read(storage, "/r.txt"));
+    }
+
+    [Fact]
+    public void StorageMadeByFileNameKeepsItsNameAndReopens()
+    {
+        using SolFSStorage storage = new SolFSStorage(PathOf("named.st"), true, 4096, false, false, '/', "");
+        Assert.Equal(PathOf("named.st"), storage.FileName);
+        Write(storage, "/n.txt", "named");
+        storage.Reopen();
+        Assert.Equal("named", Read(storage, "/n.txt"));
+        storage.Close();
+        Assert.True(storage.IsSolFSStorage());
+        storage.Open(StorageOpenMode.somOpenExisting);
+        Assert.Equal("named", Read(storage, "/n.txt"));
+    }
+
+    [Fact]
     public void StreamReadsWritesSeeksAndSizes()
     {
         using SolFSStorage storage = Storage("s.st");
