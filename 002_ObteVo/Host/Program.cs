@@ -11,6 +11,7 @@ using Android.App;
 using Android.Content;
 using ObteVo.Droid;
 using Xamarin.Forms;
+using Application = Xamarin.Forms.Application;
 
 namespace ObteVo.Host
 {

@@ -116,25 +116,21 @@ public sealed class OidcProvider(Server server, string baseUrl)
         "com.lormetia.obtevo:/oauth2redirect#token_type=Bearer&access_token=" + B64Url(RandomNumberGenerator.GetBytes(24)) +
         "&id_token=" + IdToken(new Grant(domain, user, null, null, null));
 
-    /// <summary>The e-mail claim of an id token given as a UPA password: on an OIDC domain the token
-    /// must be this provider's (signature, issuer, audience, expiry); on a GSUITE domain, whose
-    /// sign-in service can't be reached from here, only its claims are read. Null if not accepted.</summary>
+    /// <summary>The e-mail claim of an id token given as a UPA password, on an OIDC or GSUITE domain: the token
+    /// must be this provider's (signature, issuer, audience, expiry); the Google tokens of GoogleRedirect are
+    /// signed as its own. Null if not accepted.</summary>
     public string IdTokenEmail(string token, Entry domain)
     {
         var parts = token.Split('.');
-        if (parts.Length != 3) return null;
+        if (parts.Length != 3 || !ServerData.HasCap(domain, "OIDC") && !ServerData.HasCap(domain, "GSUITE")) return null;
         try
         {
             var claims = JsonNode.Parse(FromB64Url(parts[1]))!.AsObject();
-            if (ServerData.HasCap(domain, "OIDC"))
-            {
-                using var rsa = server.Ca.Ca.GetRSAPublicKey()!;
-                if (!rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), FromB64Url(parts[2]),
-                        HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1) || (string)claims["iss"] != Authority ||
-                    (string)claims["aud"] != ClientId(domain) || (long)claims["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-                    return null;
-            }
-            else if (!ServerData.HasCap(domain, "GSUITE")) return null;
+            using var rsa = server.Ca.Ca.GetRSAPublicKey()!;
+            if (!rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), FromB64Url(parts[2]),
+                    HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1) || (string)claims["iss"] != Authority ||
+                (string)claims["aud"] != ClientId(domain) || (long)claims["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                return null;
             return (string)claims["email"];
         }
         catch (Exception e) when (e is FormatException or JsonException or InvalidOperationException or NullReferenceException)

@@ -12,6 +12,7 @@ using ObteVo.Host;
 using ObteVo.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Application = Xamarin.Forms.Application;
 using Xunit;
 
 // The app is one process-wide instance (App, MainActivity, the store): its tests run one at a time.

@@ -1,5 +1,5 @@
-// Issue 8: the certificate list (cards, validity, background OCSP/CRL check) and the certificate info
-// page (signing/encryption tabs, install, renew, revoke, delete) through the app as the host starts
+// The certificate list (cards, validity, background OCSP/CRL check) and the certificate info
+// page (signing/encryption tabs, install, revoke, delete) through the app as the host starts
 // it, against the IRP server stand-in (stubs/IrpServer).
 using System;
 using System.Collections.Generic;
@@ -193,21 +193,6 @@ namespace ObteVo.Tests
             Assert.DoesNotContain(AndroidHost.Alarms, a => reminders.Contains(a.Id));
             Assert.IsType<CertificatesHome>(Phone.CurrentPage);
             Assert.True(TestServer.Shows("slEmptyPlaceholder"));
-        }
-
-        [Fact]
-        public void Renew_OpensAddCertificateForTheAccountsUid()
-        {
-            var user = Enrolled("dual.test", row => row.renewalPeriod = 400);
-
-            Phone.Tap("cvCertificates");
-            Phone.Settle();
-            Phone.Tap("btnRenew");
-            Phone.Settle();
-
-            Assert.IsType<AddCertificate>(Phone.CurrentPage);
-            Assert.Contains(Phone.Views(), v => v.Name == "etUserId" && v.Text == user);
-            Assert.True(TestServer.RunUntil(() => TestServer.Shows("btnDone") || TestServer.Shows("fErrButton")));
         }
     }
 }

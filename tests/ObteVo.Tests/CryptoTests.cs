@@ -1,4 +1,4 @@
-// Issue 5: the app's certificate, CSR, key escrow and TLS jobs through its own code, over the crypto
+// The app's certificate, CSR, key escrow and TLS jobs through its own code, over the crypto
 // library stand-in (stubs/SecureBlackbox), against a test CA and a loopback TLS peer.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Issue 6: enrolment by e-mail and password through the app as the host starts it, against the IRP
+// Enrolment by e-mail and password through the app as the host starts it, against the IRP
 // server stand-in (stubs/IrpServer): DNS SRV, STARTTLS, UPA, hierarchy, key recovery, CSR, backup,
 // publish, save, install, Done.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Issue 10: the QR code and stored signing certificate (SCA) ways in, through the app as the host
+// The QR code and stored signing certificate (SCA) ways in, through the app as the host
 // starts it, against the IRP server stand-in (stubs/IrpServer).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Issue 7: the key recovery branches of enrolment through the app as the host starts it, against the
+// The key recovery branches of enrolment through the app as the host starts it, against the
 // IRP server stand-in (stubs/IrpServer): KEYRECOVERY (recovery.test), KEYESCROW (escrow.test) and the
 // manual unlock of a server newer than 1.0 (manual.test).
 using System;

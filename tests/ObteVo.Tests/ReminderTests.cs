@@ -1,4 +1,4 @@
-// Issue 9: renewal reminders through the app as it starts: scheduled when a certificate is installed,
+// Renewal reminders through the app as it starts: scheduled when a certificate is installed,
 // fired by the alarm service, tapped, and acted on (certificate info, moved to a newer certificate, dropped).
 using System;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Issue 10: the Google and OIDC ways in, through the app as the host starts it, against the IRP server
+// The Google and OIDC ways in, through the app as the host starts it, against the IRP server
 // stand-in: the sign-in page opens in the browser, its answer comes back to MainActivity, the id token
 // logs in with UPA and the enrolment ends with the certificate installed and listed.
 using System.Collections.Generic;
@@ -108,7 +108,7 @@ namespace ObteVo.Tests
         }
 
         [Fact]
-        public void Oidc_BackFromTheBrowser_ShowsCancelled()
+        public void Oidc_BackFromTheBrowser_ShowsTheLoginError()
         {
             var domains = TestServer.Server.Data.Domains;
             var i = domains.IndexOf(Domain("oidc.test"));
@@ -124,7 +124,7 @@ namespace ObteVo.Tests
                 Assert.True(Phone.Do("back"));
 
                 Assert.True(TestServer.RunUntil(() => TestServer.Shows("fErrButton")));
-                Assert.Equal(SixResources.ErrOidcCancelled, TestServer.Status);
+                Assert.Equal(SixResources.ErrOidcLogin, TestServer.Status);
             }
             finally
             {

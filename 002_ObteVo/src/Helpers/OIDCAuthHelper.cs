@@ -48,7 +48,7 @@ namespace ObteVo.Helpers
                 if (loginResult.IsError)
                 {
                     // Rethrown so the provider's error ends up in the catch block, which logs it
-                    // and returns the generic login error message (a cancel keeps its own).
+                    // and returns the generic login error message.
                     throw new Exception(loginResult.Error);
                 }
                 result.IsSuccess = true;
@@ -60,7 +60,7 @@ namespace ObteVo.Helpers
             {
                 Log.E(nameof(GetAccessToken), e);
                 result.IsSuccess = false;
-                result.ErrMessage = e.Message == SixResources.ErrOidcCancelled ? e.Message : SixResources.ErrOidcLogin;
+                result.ErrMessage = SixResources.ErrOidcLogin;
             }
 
             return result;

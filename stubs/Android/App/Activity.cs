@@ -1,4 +1,4 @@
-// Stands in for Android's Activity and the activity results the system answers with.
+// Stands in for Android's Application, Activity and the activity results the system answers with.
 using Android.Content;
 using Android.OS;
 using Android.Security;
@@ -10,6 +10,12 @@ namespace Android.App
         Canceled = 0,
         Ok = -1,
         FirstUser = 1,
+    }
+
+    /// <summary>The app's process: Application.Context is the app's own context.</summary>
+    public class Application : Context
+    {
+        public static Context Context { get; } = new Application();
     }
 
     public class Activity : Context

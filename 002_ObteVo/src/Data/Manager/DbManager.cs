@@ -34,7 +34,7 @@ namespace ObteVo.Data.Manager
 
         public DbManager()
         {
-            var dir = Android.App.AndroidHost.DataDir;
+            var dir = Android.App.Application.Context.FilesDir.AbsolutePath;
             Directory.CreateDirectory(dir);
             dbPath = Path.Combine(dir, DbConfig.DB_NAME);
             dbConn = new SQLite.SQLiteConnection(dbPath);
