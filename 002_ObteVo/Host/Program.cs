@@ -103,6 +103,7 @@ namespace ObteVo.Host
                 case "show": break;
                 case "back": return Back();
                 case "tap": Tap(arg); break;
+                case "swipe": if (Find(arg) is PanCardView.CarouselView cards) cards.SendSwiped(); else Console.WriteLine("nothing to swipe: " + arg); break;
                 case "type": Type(words.ElementAtOrDefault(1), words.ElementAtOrDefault(2) ?? ""); break;
                 case "open": AndroidHost.DeliverIntent(Activity, new Intent(Intent.ActionView, Android.Net.Uri.Parse(arg))); break;
                 case "scan": if (!ZXing.Net.Mobile.Forms.ZXingScannerPage.Deliver(arg)) Console.WriteLine("no scanner open"); break;
@@ -110,7 +111,7 @@ namespace ObteVo.Host
                 case "fire": if (!int.TryParse(arg, out var alarm) || !AndroidHost.FireAlarm(alarm)) Console.WriteLine("no alarm " + arg); break;
                 case "notification": if (!int.TryParse(arg, out var posted) || !AndroidHost.TapNotification(posted)) Console.WriteLine("no notification " + arg); break;
                 case null: break;
-                default: Console.WriteLine("commands: type NAME TEXT, tap NAME, back, open URI, scan TEXT, alarms, fire ID, notification ID, show, quit"); break;
+                default: Console.WriteLine("commands: type NAME TEXT, tap NAME, swipe NAME, back, open URI, scan TEXT, alarms, fire ID, notification ID, show, quit"); break;
             }
             return true;
         }

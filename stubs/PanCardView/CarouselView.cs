@@ -1,5 +1,6 @@
-// Stands in for PanCardView's CarouselView: swipeable cards over ItemsSource, one selected; the selected
-// item's card is built from ItemTemplate and kept as Content so it can be read like any other view.
+// Stands in for PanCardView's CarouselView: swipeable cards over ItemsSource, one selected (a swipe
+// selects the next); the selected item's card is built from ItemTemplate and kept as Content so it
+// can be read like any other view.
 using System;
 using System.Collections;
 using System.Collections.Specialized;
@@ -50,6 +51,13 @@ namespace PanCardView
 
         /// <summary>A tap on the selected card (what a finger does on the device).</summary>
         public void SendItemTapped() => ItemTapped?.Invoke(this, new CardTappedEventArgs(SelectedIndex, SelectedItem));
+
+        /// <summary>A swipe to the left: the next card is selected, after the last the first.</summary>
+        public void SendSwiped()
+        {
+            var count = ItemsSource?.Count ?? 0;
+            if (count > 0) SelectedIndex = (SelectedIndex + 1) % count;
+        }
 
         void OnItemsSourceChanged(IList oldItems, IList newItems)
         {

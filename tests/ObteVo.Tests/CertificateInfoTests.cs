@@ -86,6 +86,26 @@ namespace ObteVo.Tests
         }
 
         [Fact]
+        public void Swipe_BringsUpTheOtherAccountsCard_AndTheTapOpensItsInfo()
+        {
+            Phone.Start();
+            var users = new List<string>();
+            foreach (var domain in new[] { "plain.test", "dual.test" })
+            {
+                users.Add(TestServer.NewUser(domain, out var password));
+                TestServer.Enrol(users.Last(), password);
+            }
+            var other = users.Single(u => u != Card.Email);
+
+            Assert.True(Phone.Do("swipe cvCertificates"));
+            Phone.Tap("cvCertificates");
+            Phone.Settle();
+
+            Assert.IsType<CertificateInfo>(Phone.CurrentPage);
+            Assert.Contains(Phone.Views(), v => v.Text == "E-mail: " + other);
+        }
+
+        [Fact]
         public void BackgroundCheck_TurnsACertificateRevokedAtTheServerIntoARevokedCardAndRow()
         {
             var user = TestServer.NewUser("dual.test", out var password);
