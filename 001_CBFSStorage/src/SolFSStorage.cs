@@ -218,9 +218,7 @@ namespace CBFS_Storage
 
       // Validates the handlers before the callback storage is opened.
       CheckCB();
-      // OpenCB opens read-write. The m_ReadOnly value set above is only used later, by
-      // Open(StorageOpenMode) for file-based storage.
-      OpenCB(fileName);
+      OpenCB(fileName, openReadOnly);
     }
 
     /// <summary>
@@ -2745,6 +2743,7 @@ namespace CBFS_Storage
       /// </summary>
     protected void FreeHash()
     {
+      lock (g_Storages)
       if (m_This != IntPtr.Zero)
       {
         GCHandle aItem = (GCHandle)g_Storages[((IntPtr)(m_This)).ToInt32()];
@@ -2763,7 +2762,7 @@ namespace CBFS_Storage
     {
       int aKey = 0;    
       Random rnd = new Random();
-      m_Lock.WaitOne();
+      Monitor.Enter(g_Storages);
       try
       {        
         do
@@ -2779,7 +2778,7 @@ namespace CBFS_Storage
       }
       finally
       {
-        m_Lock.ReleaseMutex();
+        Monitor.Exit(g_Storages);
       }
     }
     /// <summary>
@@ -2949,7 +2948,7 @@ namespace CBFS_Storage
     #region Open and Create Methods
     protected void PreOpen()
     {
-      // Close frees the callback key; an instance opened again registers itself anew.
+      // Close frees the callback key; an instance opened or used again registers itself anew.
       if (m_This == IntPtr.Zero)
         CreateHash();
     }
@@ -3139,7 +3138,7 @@ namespace CBFS_Storage
           }
           else
           {
-            OpenCB(m_FileName);
+            OpenCB(m_FileName, m_ReadOnly);
           }
         }
         else if (create)
@@ -3150,7 +3149,6 @@ namespace CBFS_Storage
         }
         else
         {
-          // The stored m_ReadOnly is honoured only here. OpenCB is called with readOnly false.
           Open(m_FileName, m_ReadOnly);
         }
       }
@@ -3261,6 +3259,7 @@ namespace CBFS_Storage
       int aRetCode = 0;
       UInt32 PageCount, PageSize, FilesCount, Flags, MaxNameSize;
       byte aEncryption;
+      PreOpen();
       // In callback mode, the check reads the container through the I/O handlers, so they must be
       // usable before any open.
       if (IsCB())
@@ -3299,6 +3298,7 @@ namespace CBFS_Storage
     /// </summary>
     public void CheckAndRepair(String fileName, UInt32 pageSize, UInt32 flags, String password)
     {
+      PreOpen();
       if (IsCompressionCB())
       {
         CheckCompressionCB();
@@ -3333,6 +3333,7 @@ namespace CBFS_Storage
     public void FormatFixedSize(UInt64 fileSize, UInt32 flags)
     {
       CheckClosed();
+      PreOpen();
       CheckStorageResult(SolFSImport.Storage6FormatFixedSize(m_FileName, flags,
           fileSize, m_PageSize, m_PartSize, m_MaxNonPagedNameLength, m_Logo,
           m_This, m_OnProgressFunc));

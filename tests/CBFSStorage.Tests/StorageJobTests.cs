@@ -543,6 +543,11 @@ public class StorageJobTests : IDisposable
         Assert.False(repaired.IsCorrupted);
         repaired.Open(StorageOpenMode.somOpenExisting);
         Assert.Equal("012X456789", Read(repaired, "/x.txt"));
+        // Closed and used again, the same instance still hears its progress.
+        repaired.Close();
+        progress = 0;
+        repaired.CheckAndRepair(0);
+        Assert.True(progress > 0);
     }
 
     [Fact]
