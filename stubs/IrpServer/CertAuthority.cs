@@ -221,7 +221,7 @@ public sealed class CertAuthority
     public string KeaDecrypt(string base64)
     {
         using var rsa = Kea.GetRSAPrivateKey();
-        return System.Text.Encoding.ASCII.GetString(rsa.Decrypt(Convert.FromBase64String(base64), RSAEncryptionPadding.Pkcs1));
+        return System.Text.Encoding.UTF8.GetString(rsa.Decrypt(Convert.FromBase64String(base64), RSAEncryptionPadding.Pkcs1));
     }
 
     public byte[] Crl()

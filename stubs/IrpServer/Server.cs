@@ -2,6 +2,7 @@
 // listeners, one per domain, and its loopback HTTP side: CA certificate, CRL, OCSP and OIDC).
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 
 namespace IrpServer;
 
@@ -27,6 +28,7 @@ public sealed class Server : IDisposable
         var server = new Server(dataFile, stateDir);
         try
         {
+            server.TrustCa(true);
             server.StartDns(server.Data.Port("dns", 53));
             server.StartHttp(server.Data.Port("http", 4880));
             foreach (var domain in server.Data.Domains) server.StartIrp(domain);
@@ -154,9 +156,21 @@ public sealed class Server : IDisposable
         res.Close();
     }
 
+    /// <summary>Adds its CA certificate to this user's trusted roots, as a device that trusts this server has it,
+    /// or takes it out again.</summary>
+    private void TrustCa(bool trusted)
+    {
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        using var ca = X509CertificateLoader.LoadCertificate(Ca.Ca.RawData);
+        if (trusted) roots.Add(ca);
+        else roots.Remove(ca);
+    }
+
     public void Dispose()
     {
         stop.Cancel();
         listeners.ForEach(l => l.Dispose());
+        TrustCa(false);
     }
 }

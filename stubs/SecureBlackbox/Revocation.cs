@@ -111,7 +111,7 @@ namespace SBCRL
 
     public class TElCertificateRevocationList
     {
-        const int ErrorInvalidData = 1;
+        const int ErrorInvalidData = 1, ErrorInvalidSignature = 2;
         X509Crl crl;
 
         /// <summary>DER; 0 = success.</summary>
@@ -140,6 +140,21 @@ namespace SBCRL
             catch (Exception)
             {
                 return ErrorInvalidData;
+            }
+        }
+
+        /// <summary>0 when the list is issued and signed by the given CA certificate.</summary>
+        public int Validate(TElX509Certificate caCertificate)
+        {
+            var ca = new X509CertificateParser().ReadCertificate(caCertificate.Certificate.RawData);
+            try
+            {
+                crl.Verify(ca.GetPublicKey());
+                return crl.IssuerDN.Equivalent(ca.SubjectDN) ? 0 : ErrorInvalidSignature;
+            }
+            catch (Exception)
+            {
+                return ErrorInvalidSignature;
             }
         }
 

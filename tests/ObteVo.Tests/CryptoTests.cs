@@ -125,10 +125,10 @@ namespace ObteVo.Tests
         {
             var kea = CertHelper.ConvertB64ToTelCert(Issue(NewRequest("CN=KEA", Key), new byte[] { 9 }).ExportCertificatePem());
 
-            var sealedPassphrase = CryptoHelper.EncryptPassphrase("s3cret-Passphrase", kea);
+            var sealedPassphrase = CryptoHelper.EncryptPassphrase("s3cret-Pässphrase", kea);
 
-            Assert.Equal("s3cret-Passphrase",
-                Encoding.ASCII.GetString(Key.Decrypt(Convert.FromBase64String(sealedPassphrase), RSAEncryptionPadding.Pkcs1)));
+            Assert.Equal("s3cret-Pässphrase",
+                Encoding.UTF8.GetString(Key.Decrypt(Convert.FromBase64String(sealedPassphrase), RSAEncryptionPadding.Pkcs1)));
         }
 
         [Fact]
@@ -206,9 +206,21 @@ namespace ObteVo.Tests
             client.StartTlsResponse += ok => started.TrySetResult(ok);
             client.GetCapabilitiesResponse += (message, ok) => capabilities.TrySetResult(ok);
 
-            Assert.True(client.Open(IPAddress.Loopback, peer.Port));
-            client.StartTls();
-            Assert.True(await started.Task.WaitAsync(Wait));
+            // The device trusts the test CA, as it trusts its certificate server's CA.
+            using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            roots.Open(OpenFlags.ReadWrite);
+            using var trusted = X509CertificateLoader.LoadCertificate(Ca.RawData);
+            roots.Add(trusted);
+            try
+            {
+                Assert.True(client.Open(IPAddress.Loopback, peer.Port));
+                client.StartTls();
+                Assert.True(await started.Task.WaitAsync(Wait));
+            }
+            finally
+            {
+                roots.Remove(trusted);
+            }
             client.GetCapabilities();
             Assert.True(await capabilities.Task.WaitAsync(Wait));
 
@@ -218,17 +230,47 @@ namespace ObteVo.Tests
         }
 
         [Fact]
-        public async Task SixIoClientRefusesAnExpiredServerCertificate()
+        public async Task SixIoClientRefusesAnExpiredOrUntrustedServerCertificate()
         {
-            var peer = new TlsPeer(-1);
+            // Expired; then valid, but from a CA the device does not trust.
+            foreach (var peer in new[] { new TlsPeer(-1), new TlsPeer(365) })
+            {
+                var client = new SixIoClient(null, null);
+                var error = new TaskCompletionSource<string>();
+                client.Error += payload => error.TrySetResult(payload);
+
+                Assert.True(client.Open(IPAddress.Loopback, peer.Port));
+                client.StartTls();
+
+                Assert.StartsWith("TLSError", await error.Task.WaitAsync(Wait));
+            }
+        }
+
+        [Fact]
+        public void PasswordLoginSendsNoCredentialsWhenTheServerDeclinesTls()
+        {
+            var peer = new PlainPeer();
+            var manager = new IRPClientManagerV2(new List<IPEndPoint> { new IPEndPoint(IPAddress.Loopback, peer.Port) });
+            manager.Open();
+            manager.GetIRPCapabilities();
+
+            Assert.Null(manager.Authenticate(new IrpCredential { UserName = "alice@example.org", Password = "secret" }));
+            Assert.Equal(new[] { "Get_Capabilities", "STARTTLS" }, peer.Received);
+        }
+
+        [Fact]
+        public async Task ScaFailsWhenTheServerRefusesTheUserLookup()
+        {
+            var peer = new PlainPeer();
             var client = new SixIoClient(null, null);
-            var error = new TaskCompletionSource<string>();
-            client.Error += payload => error.TrySetResult(payload);
+            var outcome = new TaskCompletionSource<string>();
+            client.SCASuccess += _ => outcome.TrySetResult("success");
+            client.SCAFailed += status => outcome.TrySetResult(status);
 
             Assert.True(client.Open(IPAddress.Loopback, peer.Port));
-            client.StartTls();
+            client.SCA(CertHelper.X509ToTelX509Cert(Issue(NewRequest("CN=alice", Key), new byte[] { 7 })), "alice@example.org");
 
-            Assert.StartsWith("TLSError", await error.Task.WaitAsync(Wait));
+            Assert.Equal(PlainPeer.Refused, await outcome.Task.WaitAsync(Wait));
         }
 
         /// <summary>The test CA on loopback HTTP: its certificate, a CRL and an OCSP responder; serial 66 is revoked.</summary>
@@ -327,7 +369,7 @@ namespace ObteVo.Tests
                 }
             }
 
-            static async Task<Message> Read(Stream stream)
+            internal static async Task<Message> Read(Stream stream)
             {
                 var text = "";
                 var buffer = new byte[8192];
@@ -340,11 +382,49 @@ namespace ObteVo.Tests
                 return (Message)new XmlSerializer(typeof(Message)).Deserialize(new StringReader(text));
             }
 
-            static async Task Write(Stream stream, Message message)
+            internal static async Task Write(Stream stream, Message message)
             {
                 var text = new StringWriter();
                 new XmlSerializer(typeof(Message)).Serialize(text, message);
                 await stream.WriteAsync(Encoding.UTF8.GetBytes(text.ToString()));
+            }
+        }
+
+        /// <summary>
+        /// An IRP-style peer on loopback that never starts TLS: it answers Get_Capabilities (TLS and UPA,
+        /// version 1.0) and refuses every other request, keeping the request types in Received.
+        /// </summary>
+        sealed class PlainPeer
+        {
+            public const string Refused = "refused";
+            readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            readonly List<string> received = new List<string>();
+            public int Port { get; }
+            public string[] Received { get { lock (received) return received.ToArray(); } }
+
+            public PlainPeer()
+            {
+                listener.Start();
+                Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Task.Run(Serve);
+            }
+
+            async Task Serve()
+            {
+                using var tcp = await listener.AcceptTcpClientAsync();
+                listener.Stop();
+                var plain = tcp.GetStream();
+                while (true)
+                {
+                    var request = await TlsPeer.Read(plain);
+                    lock (received) received.Add(request.MessageType);
+                    bool capabilities = request.MessageType == "Get_Capabilities";
+                    await TlsPeer.Write(plain, new Message
+                    {
+                        MessageRequestType = request.MessageType, RequestStatus = capabilities ? "success" : Refused,
+                        Protocol_Version = "1.0", Capability = new() { "TLS", "UPA" }
+                    });
+                }
             }
         }
     }

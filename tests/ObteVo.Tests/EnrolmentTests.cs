@@ -3,6 +3,7 @@
 // publish, save, install, Done.
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using Android.App;
 using ObteVo.Data.Manager;
@@ -10,6 +11,9 @@ using ObteVo.Data.Table;
 using ObteVo.Droid;
 using ObteVo.Helpers;
 using ObteVo.Host;
+using ObteVo.IrpRef.Core;
+using ObteVo.IrpRef.Exceptions;
+using ObteVo.IrpRef.Model;
 using ObteVo.Views;
 using Xunit;
 
@@ -60,6 +64,22 @@ namespace ObteVo.Tests
             {
                 TestServer.ForgetCertificates();
             }
+        }
+
+        [Fact]
+        public void ClosedSession_IsNoLongerAuthenticated_WhenOpenedAgain()
+        {
+            var user = TestServer.NewUser("plain.test", out var password);
+            var port = int.Parse(TestServer.Server.Data.Domain("plain.test")["port"]);
+            var manager = new IRPClientManagerV2(new List<IPEndPoint> { new IPEndPoint(IPAddress.Loopback, port) });
+            manager.Open();
+            manager.GetIRPCapabilities();
+            Assert.Equal(user, manager.Authenticate(new IrpCredential { UserName = user, Password = password }));
+            manager.Close();
+
+            manager.Open();
+            Assert.Equal(SixResources.ErrAuthFailed, Assert.Throws<SMException>(() => manager.GetKeyHistory(user)).Message);
+            manager.Close();
         }
 
         [Fact]

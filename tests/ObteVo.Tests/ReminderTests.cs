@@ -62,6 +62,8 @@ namespace ObteVo.Tests
             req.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
             req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.4") }, false));
             if (crlUrl != null) req.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension(new[] { crlUrl }));
+            // The CA certificate beside the CRL, to check the CRL's signature by.
+            if (crlUrl != null) req.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(null, new[] { crlUrl.Replace("ca.crl", "ca.cer") }));
             var serial = RandomNumberGenerator.GetBytes(8);
             serial[0] &= 0x7f;
             using var issued = req.Create(Ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(days), serial);
@@ -157,7 +159,7 @@ namespace ObteVo.Tests
                 while (crl.IsListening)
                 {
                     var ctx = await crl.GetContextAsync();
-                    await ctx.Response.OutputStream.WriteAsync(emptyCrl);
+                    await ctx.Response.OutputStream.WriteAsync(ctx.Request.Url.AbsolutePath == "/ca.cer" ? Ca.RawData : emptyCrl);
                     ctx.Response.Close();
                 }
             });

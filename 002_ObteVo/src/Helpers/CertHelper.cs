@@ -332,7 +332,10 @@ namespace ObteVo.Helpers
             {
                 TElX509Certificate tElX509Certificate = new TElX509Certificate();
 
-                tElX509Certificate.LoadFromBufferPFX(pkcs12Content, passphrase);
+                if (tElX509Certificate.LoadFromBufferPFX(pkcs12Content, passphrase) != 0)
+                {
+                    return null;
+                }
 
                 return tElX509Certificate;
             }

@@ -61,8 +61,8 @@ namespace ObteVo.Utils
         internal const string APP_PACKAGE = "com.lormetia.obtevo";
 
         internal const string OAUTH_ID_TOKEN = "id_token";
-        internal const string OAUTH_ACCESS_TOKEN = "token_type";
-        internal const string OAUTH_TOKEN_TYPE = "access_token";
+        internal const string OAUTH_ACCESS_TOKEN = "access_token";
+        internal const string OAUTH_TOKEN_TYPE = "token_type";
         internal const string OAUTH_SCOPE = "email";
 
         internal const string GAUTH_DATA_PATH = "/oauth2redirect";

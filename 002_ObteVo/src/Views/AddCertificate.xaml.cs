@@ -171,9 +171,9 @@ namespace ObteVo.Views
                     var userDetails = CertHelper.ParseQrCode(result.Text);
                     if (userDetails == null)
                     {
-                        // This runs on a thread-pool thread and touches a view directly, while
-                        // UpdateStatus itself marshals to the main thread.
-                        slLoginProgress.Show();
+                        // This runs on a thread-pool thread, so the view is shown from the main
+                        // thread, as UpdateStatus does.
+                        Device.BeginInvokeOnMainThread(() => slLoginProgress.Show());
                         UpdateStatus(SixResources.InvalidQr, true);
                         return;
                     }

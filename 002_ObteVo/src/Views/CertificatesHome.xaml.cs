@@ -145,9 +145,8 @@ namespace ObteVo.Views
             }
 
             existing.UpdateCardItem();
-            // Selects the last card in the collection. When an existing card is updated, that may
-            // not be the card that was just changed.
-            this.cvCertificates.SelectedIndex = this.certs.Count - 1;
+            // Selects the card that was just added or updated.
+            this.cvCertificates.SelectedIndex = this.certs.IndexOf(existing);
             return existing;
         }
 
@@ -190,11 +189,16 @@ namespace ObteVo.Views
 
         public void OnCertUpdated(TCertificate cert)
         {
-            // Replaces the card at the current selection, so this relies on the updated
-            // certificate's card being the selected one. Its other certificates are replaced by
-            // this single certificate.
-            int index = cvCertificates.SelectedIndex;
-            certs[index] = cert.ToCardItem();
+            // Updates this certificate on the card for its email; the card's other certificates
+            // stay.
+            var card = certs.FirstOrDefault(c => c.tCert?.email == cert.email);
+            if (card == null)
+            {
+                return;
+            }
+            card.Certificates.RemoveAll(c => c.IsSameTCertificate(cert));
+            card.Certificates.Add(cert);
+            card.UpdateCardItem();
         }
 
         internal void UpdateCertCardStatus(TCertificate cert, CertStatus status)

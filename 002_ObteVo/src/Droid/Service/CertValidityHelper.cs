@@ -186,6 +186,12 @@ namespace ObteVo.Droid.Service
                         {
                             continue;
                         }
+                        // The list counts only when the certificate's CA signed it.
+                        TElX509Certificate ca = DownloadCaCert(cert);
+                        if (ca == null || crl.Validate(ca) != 0)
+                        {
+                            continue;
+                        }
                         if (crl.IsPresent(cert))
                         {
                             validity = TSBCertificateValidity.cvInvalid;

@@ -403,7 +403,8 @@ namespace ObteVo.IrpRef.Core
                 // the UPA response.
                 Authenticated = reqSuccess && _irpClient.ClientCertSent;
 
-                if (credential.CertificateTag.IsNullOrEmpty())
+                // User name and password are sent only once TLS is established.
+                if (credential.CertificateTag.IsNullOrEmpty() && reqSuccess)
                 {
                     // Only servers at version 1.0.0 or lower receive the client key with UPA.
                     // Newer servers get an empty string.
@@ -804,8 +805,8 @@ namespace ObteVo.IrpRef.Core
             SMException? smEx = null;
             void p12HistoryHandler(string x)
             {
-                // A single archive that fails to decode throws inside the handler and aborts the
-                // signalling. The caller then sees a timeout rather than a partial list.
+                // A single archive that fails to decode throws here; the response handler turns
+                // that into ErrGetArchive.
                 var x509 = CertHelper
                     .TelXToX509(CertHelper.Pkcs12ToTelX509(x, archivePassphrase));
                 keyArchives.Add(x509);
@@ -823,7 +824,14 @@ namespace ObteVo.IrpRef.Core
                 if (isSuccess)
                 {
                     var archives = payload.ArchivedKey;
-                    archives?.ForEach(p12HistoryHandler);
+                    try
+                    {
+                        archives?.ForEach(p12HistoryHandler);
+                    }
+                    catch (Exception e)
+                    {
+                        smEx = new SMException(SixResources.ErrGetArchive, e);
+                    }
                 }
                 else
                 {
@@ -1360,6 +1368,7 @@ namespace ObteVo.IrpRef.Core
         {
             _irpClient?.Close();
             _irpClient?.CloseSocket();
+            Authenticated = false;
             _keaCert = null;
             _capabilities = new List<Capability>();
         }

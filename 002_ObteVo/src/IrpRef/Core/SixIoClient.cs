@@ -242,7 +242,7 @@ namespace ObteVo.IrpRef.Core
 
             if (Validity == TSBCertificateValidity.cvSelfSigned || Reason == UnknownCAReason)
             {
-                Validity = TSBCertificateValidity.cvOk;
+                Validity = TSBCertificateValidity.cvInvalid;
             }
 
             if (Validity != TSBCertificateValidity.cvOk && Validity != TSBCertificateValidity.cvSelfSigned)
@@ -1672,7 +1672,10 @@ namespace ObteVo.IrpRef.Core
         {
             GetUserResponse -= GetUserResponse_SCA;
             Error -= Error_SCA;
-            OnSCASuccess("");
+            if (result)
+                OnSCASuccess("");
+            else
+                OnSCAFailed(payload.RequestStatus);
         }
 
         #endregion

@@ -64,9 +64,13 @@ namespace ObteVo.IrpRef.Dns {
                         endPoints.Add(new IPEndPoint(ipAddr, port));
                     } else {
                         // Otherwise the host name is resolved and every returned address gets an
-                        // endpoint with the same port.
-                        foreach (var ip in System.Net.Dns.GetHostAddresses(nodename)) {
-                            endPoints.Add(new IPEndPoint(ip, port));
+                        // endpoint with the same port; a name that does not resolve is skipped.
+                        try {
+                            foreach (var ip in System.Net.Dns.GetHostAddresses(nodename)) {
+                                endPoints.Add(new IPEndPoint(ip, port));
+                            }
+                        } catch (SocketException ex) {
+                            Log.E(TAG, ex);
                         }
                     }
                 }

@@ -26,7 +26,7 @@ namespace ObteVo.IrpRef.Util {
 
         /// <summary>
         /// Picks the cipher by the numeric algorithm identifier; any other value throws. Plain text
-        /// is encoded as ASCII, so non-ASCII characters become '?' and cannot be recovered.
+        /// is encoded as UTF-8.
         /// </summary>
         public static string AsymmetricCipherEncrypt(int PublicKeyAlgo, TElPublicKeyMaterial KeyMaterial, string PlainText) {
             if (PublicKeyAlgo == 0x15)
@@ -35,7 +35,7 @@ namespace ObteVo.IrpRef.Util {
                 TElECIESCrypto cipher = new TElECIESCrypto(0x7007, 0x7104, 0x7303, null);
                 cipher.KeyMaterial = (TElECKeyMaterial)KeyMaterial;
 
-                byte[] array1 = Encoding.ASCII.GetBytes(PlainText);
+                byte[] array1 = Encoding.UTF8.GetBytes(PlainText);
                 int size = 0;
                 byte[] array2 = new byte[size];
 
@@ -57,7 +57,7 @@ namespace ObteVo.IrpRef.Util {
                 // RSA
                 TElRSAPublicKeyCrypto cipher = new TElRSAPublicKeyCrypto();
                 cipher.KeyMaterial = KeyMaterial;
-                byte[] array1 = Encoding.ASCII.GetBytes(PlainText);
+                byte[] array1 = Encoding.UTF8.GetBytes(PlainText);
                 int size = 0;
                 byte[] array2 = new byte[size];
 
@@ -75,7 +75,7 @@ namespace ObteVo.IrpRef.Util {
 
                 cipher.KeyMaterial = KeyMaterial;
 
-                byte[] array1 = Encoding.ASCII.GetBytes(PlainText);
+                byte[] array1 = Encoding.UTF8.GetBytes(PlainText);
                 int size = 0;
                 byte[] array2 = new byte[size];
 
@@ -91,7 +91,7 @@ namespace ObteVo.IrpRef.Util {
                 // ELGAMAL
                 TElDHPublicKeyCrypto cipher = new TElDHPublicKeyCrypto();
                 cipher.KeyMaterial = KeyMaterial;
-                byte[] array1 = Encoding.ASCII.GetBytes(PlainText);
+                byte[] array1 = Encoding.UTF8.GetBytes(PlainText);
                 int size = 0;
                 byte[] array2 = new byte[size];
 
@@ -109,7 +109,7 @@ namespace ObteVo.IrpRef.Util {
 
         /// <summary>
         /// Mirror of the encryption routine: decodes Base64, sizes the buffer with a first call,
-        /// decrypts with a second and reads the result as ASCII. Invalid Base64 throws
+        /// decrypts with a second and reads the result as UTF-8. Invalid Base64 throws
         /// FormatException.
         /// </summary>
         public static string AsymmetricCipherDecrypt(int PublicKeyAlgo, TElPublicKeyMaterial KeyMaterial, string CipherText) {
@@ -130,7 +130,7 @@ namespace ObteVo.IrpRef.Util {
 
                 cipher.Decrypt(array1, 0, array1.Length, ref array2, 0, ref size);
 
-                return Encoding.ASCII.GetString(array2, 0, size);
+                return Encoding.UTF8.GetString(array2, 0, size);
             } else if (PublicKeyAlgo == 0x00)
               {
                 //RSA
@@ -147,7 +147,7 @@ namespace ObteVo.IrpRef.Util {
 
                 cipher.Decrypt(array1, 0, array1.Length, ref array2, 0, ref size);
 
-                return Encoding.ASCII.GetString(array2, 0, size);
+                return Encoding.UTF8.GetString(array2, 0, size);
             } else if (PublicKeyAlgo == 0x04)
               {
                 //DSA
@@ -164,7 +164,7 @@ namespace ObteVo.IrpRef.Util {
 
                 cipher.Decrypt(array1, 0, array1.Length, ref array2, 0, ref size);
 
-                return Encoding.ASCII.GetString(array2, 0, size);
+                return Encoding.UTF8.GetString(array2, 0, size);
             } else if (PublicKeyAlgo == 0x06)
             {
                 //ELGAMAL
@@ -181,7 +181,7 @@ namespace ObteVo.IrpRef.Util {
 
                 cipher.Decrypt(array1, 0, array1.Length, ref array2, 0, ref size);
 
-                return Encoding.ASCII.GetString(array2, 0, size);
+                return Encoding.UTF8.GetString(array2, 0, size);
             } else {
                 // Unlike the encryption message, this one does not include the algorithm value.
                 throw new Exception("Unknown algorithm for decryption");
