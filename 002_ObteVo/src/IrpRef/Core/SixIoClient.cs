@@ -1565,8 +1565,8 @@ namespace ObteVo.IrpRef.Core
         {
             var fullyQualifiedDomainName = System.Net.NetworkInformation.IPGlobalProperties
                 .GetIPGlobalProperties().HostName;
-            fullyQualifiedDomainName = fullyQualifiedDomainName + "." + System.Net.NetworkInformation.IPGlobalProperties
-                .GetIPGlobalProperties().DomainName;
+            fullyQualifiedDomainName = (fullyQualifiedDomainName + "." + System.Net.NetworkInformation.IPGlobalProperties
+                .GetIPGlobalProperties().DomainName).TrimEnd('.');
             OnHostFullyQualifiedDomainNameResponse(fullyQualifiedDomainName);
 
             return fullyQualifiedDomainName;
